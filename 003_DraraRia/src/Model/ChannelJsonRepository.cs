@@ -1,0 +1,153 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace DraraRia.Model
+{
+    /// <summary>
+    /// Stores sensor channels as a serialised Zfm2Sensor in a per-tag JSON file under
+    /// LocalApplicationData.
+    /// </summary>
+    public class ChannelJsonRepository : IChannelRepository
+    {
+        private readonly string _jsonFilePath;
+        private bool _exists { get; set; }
+        private List<SensorChannel> _channels;
+        private Zfm2Sensor _zfm2Sensor;
+
+        private string JsonFilePath(string tag)
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeVex", "Gen3Mini", tag + ".json");
+        }
+
+        private bool exists()
+        {
+            bool retVal = false;
+
+            if (File.Exists(_jsonFilePath))
+            {
+                retVal = true;
+            }
+
+            return retVal;
+        }
+
+        public bool Exists
+        {
+            get { return _exists;  }
+        }
+
+        public ChannelJsonRepository(string tag)
+        {
+            //  Need to pre-construct the Zfm2Sensor so that the JsonConvertor will 
+            //  work with the Zfm2Sensor class
+            _zfm2Sensor = new Zfm2Sensor();
+
+            _jsonFilePath = JsonFilePath(tag);
+            _exists = exists();
+
+            // When the file is missing, _channels stays null, so Channels, GetChannel, AddChannel,
+            // RemoveChannel and ClearAllChannels fail until SaveChannels is called.
+            if (_exists)
+            {
+                string jsonString = File.ReadAllText(_jsonFilePath);
+                _zfm2Sensor = Zfm2Sensor.Deserialize(jsonString); ;
+                _channels = _zfm2Sensor.GetChannelList();
+            }
+        }
+
+        public bool Save(Zfm2Sensor zfm2)
+        {
+            bool retval = false;
+            try
+            {
+                string jsonString = zfm2.Serialize();
+                File.WriteAllText(_jsonFilePath, jsonString);
+                retval = true;
+            }
+            catch { }
+            return retval;
+        }
+
+        public bool SaveChannels(IList<SensorChannel> channels)
+        {
+            // A copy is kept, so later changes to the caller's list are not reflected here.
+            _channels = channels.ToList();
+
+            _zfm2Sensor.ClearChannels();
+
+            foreach (var ch in channels)
+            {
+                _zfm2Sensor.AddChannel(ch);
+            }
+
+
+            bool retval = false;
+            try
+            {
+                // Save swallows its own exceptions and the result is ignored, so this always
+                // reports true and marks the file as existing.
+                Save(_zfm2Sensor);
+                _exists = true;
+                retval = true;
+            }
+            catch
+            {
+                retval = false;
+            }
+
+            return retval;
+        }
+
+        public IList<SensorChannel> Channels
+        {
+            get { return _channels; }
+            // The cast throws when the value is some IList other than List.
+            set { _channels = (List<SensorChannel>)value; }
+        }
+
+        public void ClearAllChannels()
+        {
+            _channels.Clear();
+            // Passing _channels itself is fine, because SaveChannels copies the list before using
+            // it.
+            SaveChannels(_channels);
+        }
+
+        public void AddChannel(SensorChannel ch)
+        {
+            _channels.Add(ch);
+            SaveChannels(_channels);
+        }
+
+        public void RemoveChannel(SensorChannel ch)
+        {
+            _channels.Remove(ch);
+            SaveChannels(_channels);
+        }
+
+        /// <summary>
+        /// Returns the last channel when no number matches, and null only when the list is empty.
+        /// </summary>
+        public SensorChannel GetChannel(int channelNumber)
+        {
+            SensorChannel myChannel = null;
+
+            for (int i = 0; i < _channels.Count; i++)
+            {
+                myChannel = _channels[i];
+
+                if (myChannel.ChannelNumber == channelNumber)
+                {
+                    break;
+                }
+            }
+
+            return myChannel;
+        }
+
+
+    }
+}

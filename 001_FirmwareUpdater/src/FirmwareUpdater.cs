@@ -23,7 +23,11 @@ namespace FirmwareUpdater
             CHECK_FOR_DEPLOYMENT_UPDATE_ONLY,
             CHECK_FIRMWARE_VERSION_ONLY,
             CHECK_AND_GET_DEPLOYMENT_UPDATE,
-            UPDATE_ALWAYS
+            UPDATE_ALWAYS,
+            NONE,
+            UPDATE_APP_SILENTLY,
+            CHECK_FOR_SENSOR,
+            UPDATE_APP_NOTIFY
         }
 
         public enum UpdaterReturnCode
@@ -47,7 +51,20 @@ namespace FirmwareUpdater
             NEW_VERSION_ERROR,
             UPDATER_PROCESS_FAILURE,
             UNHANDLED_EXCEPTION,
-            UNKNOWN
+            UNKNOWN,
+            ERR,
+            NONE,
+            ERR_INPUT_ARGUMENTS,
+            TRUE,
+            FALSE,
+            ERR_UPDATE_FAILED,
+            UPDATED,
+            ERR_BAD_ENVIRONMENT,
+            ERR_SCAN,
+            ERR_STAGING,
+            ERR_BADFIRMWARE,
+            UPDATE_COMPLETE,
+            ERR_UNHANDLED_EXCEPTION
         }
         public string ComPortString;
         public UpdaterTarget Target;

@@ -139,7 +139,7 @@ namespace DraraRia
            
         }
         
-        public static string GetTraceMessage(string message, 
+        public static string GetTraceMessage(string message = "", 
             [CallerMemberName] string memberName = "",
             [CallerFilePath] string sourceFilePath = "",
             [CallerLineNumber] int sourceLineNumber = 0)

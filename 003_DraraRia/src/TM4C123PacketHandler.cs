@@ -1,4 +1,5 @@
 using System;
+using Slf;
 
 /// <summary>
 /// The host sends requests and the EVM sends back responses. 

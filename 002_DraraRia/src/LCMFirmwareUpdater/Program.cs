@@ -135,7 +135,7 @@ namespace LCMFirmwareUpdater
             // This file is deleted at startup and written once in CLEANUP. A caller reading it
             // afterwards sees only this run's code, and sees no file if the run ended before
             // CLEANUP.
-            string returnCodePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeVex", "Qtfm2FirmwareUpdater", "ReturnCode.txt");
+            string returnCodePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeVex", "LCMFirmwareUpdater", "ReturnCode.txt");
    
             bool updateSensors = false;
 

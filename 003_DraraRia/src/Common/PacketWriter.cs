@@ -21,6 +21,7 @@ namespace DraraRia.Common
         public PacketWriter(string name)
         {
             filePath = Path.Combine(streamFolder, name + ".json");
+            Directory.CreateDirectory(streamFolder);
 
             // Creating a writer replaces the file with an empty array, so any unread packets are
             // discarded.

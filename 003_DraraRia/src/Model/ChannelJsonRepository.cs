@@ -64,6 +64,7 @@ namespace DraraRia.Model
             try
             {
                 string jsonString = zfm2.Serialize();
+                Directory.CreateDirectory(Path.GetDirectoryName(_jsonFilePath));
                 File.WriteAllText(_jsonFilePath, jsonString);
                 retval = true;
             }

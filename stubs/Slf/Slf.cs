@@ -13,19 +13,9 @@ namespace Slf
         void Error(Exception exception, string format, params object[] args);
     }
 
-    public interface ILoggerFactory
-    {
-        ILogger GetLogger(string name);
-    }
-
-    public interface IFactoryResolver
-    {
-        ILoggerFactory GetFactory(string name);
-    }
-
     public static class LoggerService
     {
-        public static IFactoryResolver FactoryResolver { get; set; }
+        public static Resolvers.SimpleFactoryResolver FactoryResolver { get; set; }
 
         /// <summary>
         /// Before a resolver is set, loggers still write to NLog, so static loggers taken early
@@ -34,34 +24,34 @@ namespace Slf
         public static ILogger GetLogger(string name = "Logger.Name")
         {
             var resolver = FactoryResolver ?? new Resolvers.SimpleFactoryResolver(new SLF.NLogFacade.NLogLoggerFactory());
-            return resolver.GetFactory(name).GetLogger(name);
+            return resolver.GetLogger(name);
         }
     }
 }
 
 namespace Slf.Resolvers
 {
-    public class SimpleFactoryResolver : IFactoryResolver
+    public class SimpleFactoryResolver
     {
-        private readonly ILoggerFactory factory;
+        private readonly SLF.NLogFacade.NLogLoggerFactory factory;
 
-        public SimpleFactoryResolver(ILoggerFactory factory)
+        public SimpleFactoryResolver(SLF.NLogFacade.NLogLoggerFactory factory)
         {
             this.factory = factory;
         }
 
-        public ILoggerFactory GetFactory(string name)
+        internal ILogger GetLogger(string name)
         {
-            return factory;
+            return factory.GetLogger(name);
         }
     }
 }
 
 namespace SLF.NLogFacade
 {
-    public class NLogLoggerFactory : Slf.ILoggerFactory
+    public class NLogLoggerFactory
     {
-        public Slf.ILogger GetLogger(string name)
+        internal Slf.ILogger GetLogger(string name)
         {
             return new NLogLogger(NLog.LogManager.GetLogger(name));
         }

@@ -1,0 +1,193 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Ports;
+using System.Linq;
+using System.Threading.Tasks;
+using DraraRia;
+using Xunit;
+
+namespace Tests
+{
+    public class FlashTests
+    {
+        // The output folder: xunit runs a shadow copy of the assemblies elsewhere.
+        private static readonly string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "flash");
+        private static readonly string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs");
+
+        private static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        private static PackageMetadata Metadata()
+        {
+            return new PackageMetadata
+            {
+                FirmwarePath = Path.Combine(data, "app.txt"),
+                PasswordPath = Path.Combine(data, "pass32.txt"),
+                FirmwareVersionNumber = 329,
+                VersionNumberOfBase = 328,
+                TargetSensorDescriptionList = new List<string> { "LCM", "TM4C123" }
+            };
+        }
+
+        [Fact]
+        public void PackageIsCreatedThenReadBack()
+        {
+            string packagePath = Path.Combine(TempFolder(), "app.package");
+
+            Assert.True(TM4C123FirmwareLoader.CreatePackage(Metadata(), true, packagePath));
+            Package package = TM4C123FirmwareLoader.DeserializePackage(packagePath);
+
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "app.txt")), package.FirmwareImage);
+            Assert.Equal("0x4400", package.EntryPoint);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pass32.txt")), package.Password);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pass32_fr59xx_default.txt")), package.PasswordDefault);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pass32_fr59xx_wrong.txt")), package.PasswordWrong);
+            Assert.Equal(329u, package.FirmwareVersionNumber);
+            Assert.Equal(328u, package.UpdateFromFirmwareVersionNumber);
+            Assert.True(package.bAllowUpdateFromAnyVersion);
+            Assert.Equal(new[] { "LCM", "TM4C123" }, package.SensorDescriptionList);
+        }
+
+        /// <summary>
+        /// Plays the TM4C123 serial boot loader: ACK (0xCC) to each packet, a status packet
+        /// (COMMAND_RET_SUCCESS) after the ACK to GET_STATUS, NAK (0x33) to DOWNLOAD when told to.
+        /// Returns the data of each packet received, up to RESET or the NAK.
+        /// </summary>
+        private static List<byte[]> PlayBootLoader(SerialPort device, bool nakDownload)
+        {
+            var packets = new List<byte[]>();
+            while (true)
+            {
+                int length = device.ReadByte();
+                int checksum = device.ReadByte();
+                byte[] packet = new byte[length - 2];
+                for (int read = 0; read < packet.Length; )
+                    read += device.Read(packet, read, packet.Length - read);
+                Assert.Equal(checksum, packet.Sum(b => b) & 0xFF);
+                packets.Add(packet);
+                if (packet[0] == 0x25)
+                    return packets;
+                if (packet[0] == 0x21 && nakDownload)
+                {
+                    device.Write(new byte[] { 0x33 }, 0, 1);
+                    return packets;
+                }
+                device.Write(new byte[] { 0xCC }, 0, 1);
+                if (packet[0] == 0x23)
+                {
+                    device.Write(new byte[] { 3, 0x40, 0x40 }, 0, 3);
+                    Assert.Equal(0xCC, device.ReadByte());
+                }
+            }
+        }
+
+        [Fact]
+        public void TM4C123ImageIsLoadedThroughTheSerialBootLoader()
+        {
+            string packagePath = Path.Combine(TempFolder(), "LCM_Master_Firmware.cpp.bin");
+            byte[] image = Enumerable.Range(0, 130).Select(i => (byte)(i * 7)).ToArray();
+            File.WriteAllBytes(packagePath, image);
+            var loader = new TM4C123FirmwareLoader();
+            Assert.True(loader.Stage("COM5", packagePath, true));
+            Assert.Equal(image, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(packagePath), "firmware.bin")));
+
+            int attempts = 0;
+            using (var pty = new Pty())
+            {
+                Task<List<byte[]>> device = Task.Run(() => PlayBootLoader(pty.Device, false));
+
+                Assert.True(loader.LoadFromStaged(pty.PortPath, ref attempts));
+                Assert.True(device.Wait(5000));
+                var expected = new List<byte[]>
+                {
+                    new byte[] { 0x20 },
+                    new byte[] { 0x21, 0, 0, 0, 0, 0, 0, 0, 130 },
+                    new byte[] { 0x23 },
+                    new byte[] { 0x24 }.Concat(image.Take(60)).ToArray(),
+                    new byte[] { 0x23 },
+                    new byte[] { 0x24 }.Concat(image.Skip(60).Take(60)).ToArray(),
+                    new byte[] { 0x23 },
+                    new byte[] { 0x24 }.Concat(image.Skip(120)).ToArray(),
+                    new byte[] { 0x23 },
+                    new byte[] { 0x25 }
+                };
+                Assert.Equal(expected, device.Result);
+                Assert.Equal(1, attempts);
+            }
+
+            // A boot loader that refuses the download ends the load.
+            using (var pty = new Pty())
+            {
+                Task<List<byte[]>> device = Task.Run(() => PlayBootLoader(pty.Device, true));
+
+                Assert.False(loader.LoadFromStaged(pty.PortPath, ref attempts));
+                Assert.True(device.Wait(5000));
+            }
+        }
+
+        [Fact]
+        public void TM4C123ImageIsLoadedThroughSFlash()
+        {
+            string folder = TempFolder();
+            File.Copy(Path.Combine(stubs, "SFlash.exe"), Path.Combine(folder, "SFlash.exe"));
+            string packagePath = Path.Combine(TempFolder(), "app.package");
+            TM4C123FirmwareLoader.CreatePackage(Metadata(), false, packagePath);
+            var loader = new TM4C123FirmwareLoader(folder);
+            string firmwareBin = Path.Combine(folder, "firmware.bin");
+            string imagePath = Path.Combine(TempFolder(), "image.bin");
+            File.WriteAllBytes(imagePath, new byte[] { 1, 2, 3 });
+
+            loader.ConfigureLoader(imagePath);
+            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(firmwareBin));
+            Assert.True(loader.Stage("COM12", packagePath, false));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "app.txt")), File.ReadAllBytes(firmwareBin));
+            Assert.Equal("-d -b 115200 -c  12 firmware.bin", loader.ArgsString);
+            // The stand-in prints its steps but no SET_PC, which is what Load looks for.
+            Assert.False(loader.Load());
+            Assert.True(loader.CleanUp());
+            Assert.False(File.Exists(firmwareBin));
+        }
+
+        [Fact]
+        public void Msp430ImageIsLoadedThroughBslScripter()
+        {
+            string folder = TempFolder();
+            File.Copy(Path.Combine(stubs, "BSL-scripter.exe"), Path.Combine(folder, "BSL-scripter.exe"));
+            string packagePath = Path.Combine(TempFolder(), "app.package");
+            FirmwareLoader.CreatePackage(Metadata(), false, packagePath);
+            var loader = new FirmwareLoader(folder);
+
+            Assert.True(loader.Stage("COM7", packagePath, false));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "app.txt")), File.ReadAllBytes(Path.Combine(folder, "firmware.txt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pass32_fr59xx_wrong.txt")), File.ReadAllBytes(Path.Combine(folder, "pass32_wrong.txt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(data, "pass32_fr59xx_default.txt")), File.ReadAllBytes(Path.Combine(folder, "pass32_default.txt")));
+            Assert.Equal(new[]
+            {
+                "MODE FRxx UART 9600 COM7 PARITY",
+                "RX_PASSWORD pass32_wrong.txt",
+                "DELAY 2000",
+                "RX_PASSWORD pass32_default.txt",
+                "TX_BSL_VERSION",
+                "CHANGE_BAUD_RATE 115200",
+                "RX_DATA_BLOCK firmware.txt",
+                "SET_PC 0x4400"
+            }, File.ReadAllLines(Path.Combine(folder, "bslScript.txt")));
+            Assert.True(loader.LoadFromStaged("COM7"));
+
+            // The same script run again by a loader made for it, once ConfigureLoader has put
+            // back the firmware.txt that LoadFromStaged removed.
+            var scriptLoader = new FirmwareLoader(Path.Combine(folder, "bslScript.txt"), folder);
+            Assert.Equal("0x4400", scriptLoader.ConfigureLoader(Path.Combine(data, "app.txt")));
+            Assert.True(scriptLoader.Load());
+
+            Assert.True(loader.CleanUp());
+            Assert.False(File.Exists(Path.Combine(folder, "firmware.txt")));
+            Assert.False(File.Exists(Path.Combine(folder, "bslScript.txt")));
+        }
+    }
+}

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
 using DraraRia;
 using DraraRia.BusinessLogic;
 using DraraRia.Events;
@@ -31,25 +30,13 @@ namespace Tests
             return Path.Combine(folder, "app.txt");
         }
 
-        /// <summary>
-        /// new FirmwareService() builds an OpenFileDialog, which Mono cannot build without an X
-        /// display, so the service is made without its constructor and given what the constructor
-        /// sets.
-        /// </summary>
-        static FirmwareService NewFirmwareService()
-        {
-            var service = (FirmwareService)FormatterServices.GetUninitializedObject(typeof(FirmwareService));
-            service.FilterPermanentPersistent = true;
-            return service;
-        }
-
         [Fact]
         public void ValidFirmwareGivesEntryPointPersistentSymbolsAndDspParameters()
         {
             string firmwarePath = CopyFirmware();
             string mpuPath = Path.Combine(Path.GetDirectoryName(firmwarePath), "mpu.txt");
             File.Copy(firmwarePath, mpuPath);
-            var service = NewFirmwareService();
+            var service = new FirmwareService();
 
             Assert.True(service.ValidateFirmware(firmwarePath));
 
@@ -66,7 +53,7 @@ namespace Tests
         public void FirmwareSymbolsAreListedReadAndWrittenOnTheSelectedChannel()
         {
             string firmwarePath = CopyFirmware();
-            var firmwareService = NewFirmwareService();
+            var firmwareService = new FirmwareService();
             var symbolView = new FakeMicroSymbolDetailsView();
             var symbolPresenter = new MicroSymbolDetailsPresenter(symbolView, firmwareService, new SensorHardwareService());
             var firmwareView = new FakeFirmwareView();

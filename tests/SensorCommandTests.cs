@@ -32,5 +32,43 @@ namespace Tests
                 Assert.Equal(new[] { "~drt7:115200", "~drt7:" }, packets);
             }
         }
+
+        [Fact]
+        public void ParseDropsRepliesWithTrailingBytesOrNoHeaderAndFlagsMissingChannel()
+        {
+            var response = new CommandResponse(new HardwareDevice("x", "d"));
+
+            response.ResponseString = "$7drt9600\r\n$7";
+            Assert.Equal("", response.Parse());
+            Assert.False(response.ParseSuccessful);
+
+            response.ResponseString = "7drt9600\r\n";
+            Assert.Equal("", response.Parse());
+            Assert.False(response.ParseSuccessful);
+
+            // Without channel digits the command and payload are still taken, but the reply is
+            // not complete.
+            response.ResponseString = "$drtfast\r\n";
+            Assert.Equal("fast", response.Parse());
+            Assert.True(response.ParseSuccessful);
+            Assert.False(response.IsComplete);
+            Assert.Equal("drt", response.CommandString);
+        }
+
+        [Fact]
+        public void Qtfm2BootstrapLoaderStartsOverSerialPortAndOverFtdi()
+        {
+            using (var pty = new Pty())
+            {
+                Environment.SetEnvironmentVariable("FTDI_DEVICES", "ValdeVex QTFM2|Q1|" + pty.PortPath);
+                var sensor = new Qtfm2Sensor(1, pty.PortPath, "Q1", "ValdeVex QTFM2");
+
+                Assert.True(sensor.StartBootstrapLoader("b", "ValdeVex", pty.PortPath));
+                Assert.Equal("bValdeVex", pty.Device.ReadLine());
+
+                Assert.True(sensor.StartBootstrapLoader("pwd"));
+                Assert.Equal('b', (char)pty.Device.ReadChar());
+            }
+        }
     }
 }

@@ -83,10 +83,10 @@ namespace Tests
                 Assert.Equal(0x4402, symbolView.Address);
                 Assert.Equal(1234, symbolView.Value);
 
-                // calGain: 4 bytes in info memory at 0x1900 (6400).
-                symbolPresenter.SetVariableValue(0x1900, 70000);
+                // calGain: 4 bytes at the start of info memory, 0x1800 (6144).
+                symbolPresenter.SetVariableValue(0x1800, 70000);
 
-                Assert.Equal(new[] { "~m161:17410", "~m321:6400", "~imp1:0", "~m321:6400,70000", "~imp1:1" }, packets);
+                Assert.Equal(new[] { "~m161:17410", "~m321:6144", "~imp1:0", "~m321:6144,70000", "~imp1:1" }, packets);
             }
         }
 

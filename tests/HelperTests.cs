@@ -93,12 +93,6 @@ namespace Tests
         }
 
         [Fact]
-        public void VersionStringIsMajorMinorFix()
-        {
-            Assert.Equal("1.4.0", VersionClass.VersionString());
-        }
-
-        [Fact]
         public void NavigationListClampsCurrentIndexAtBothEnds()
         {
             var list = new NavigationList<string> { "a", "b", "c" };

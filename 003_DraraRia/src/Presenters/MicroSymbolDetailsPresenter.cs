@@ -220,9 +220,7 @@ namespace DraraRia.Presenters
                         break;
                 }
 
-                // Protection is restored only from 0x1900 upward, while it is lifted from 0x1800
-                // upward.
-                if ((address >= 0x1900) && (address < 0x2000))
+                if ((address >= 0x1800) && (address < 0x2000))
                 {
                     _channel.MemInfoMemProtect(_microSymbolDetailsView.AllowWritesToProtectedMemory);
                 }

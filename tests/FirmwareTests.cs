@@ -20,9 +20,8 @@ namespace Tests
         /// </summary>
         static string CopyFirmware()
         {
-            // CodeBase, not Location: xunit runs a shadow copy of the assembly, without the data folder.
-            string data = Path.Combine(Path.GetDirectoryName(new Uri(typeof(FirmwareTests).Assembly.CodeBase).LocalPath), "data", "firmware");
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "firmware");
+            string data = Pty.OutputPath("data", "firmware");
+            string folder = Path.Combine(Pty.TempFolder(), "firmware");
             Directory.CreateDirectory(folder);
             foreach (string file in Directory.GetFiles(data))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));

@@ -11,16 +11,8 @@ namespace Tests
 {
     public class FlashTests
     {
-        // The output folder: xunit runs a shadow copy of the assemblies elsewhere.
-        private static readonly string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "flash");
-        private static readonly string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs");
-
-        private static string TempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
+        private static readonly string data = Pty.OutputPath("data", "flash");
+        private static readonly string stubs = Pty.OutputPath("..", "..", "..", "..", "stubs");
 
         private static PackageMetadata Metadata()
         {
@@ -37,7 +29,7 @@ namespace Tests
         [Fact]
         public void PackageIsCreatedThenReadBack()
         {
-            string packagePath = Path.Combine(TempFolder(), "app.package");
+            string packagePath = Path.Combine(Pty.TempFolder(), "app.package");
 
             Assert.True(TM4C123FirmwareLoader.CreatePackage(Metadata(), true, packagePath));
             Package package = TM4C123FirmwareLoader.DeserializePackage(packagePath);
@@ -89,7 +81,7 @@ namespace Tests
         [Fact]
         public void TM4C123ImageIsLoadedThroughTheSerialBootLoader()
         {
-            string packagePath = Path.Combine(TempFolder(), "LCM_Master_Firmware.cpp.bin");
+            string packagePath = Path.Combine(Pty.TempFolder(), "LCM_Master_Firmware.cpp.bin");
             byte[] image = Enumerable.Range(0, 130).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(packagePath, image);
             var loader = new TM4C123FirmwareLoader();
@@ -133,13 +125,13 @@ namespace Tests
         [Fact]
         public void TM4C123ImageIsLoadedThroughSFlash()
         {
-            string folder = TempFolder();
+            string folder = Pty.TempFolder();
             File.Copy(Path.Combine(stubs, "SFlash.exe"), Path.Combine(folder, "SFlash.exe"));
-            string packagePath = Path.Combine(TempFolder(), "app.package");
+            string packagePath = Path.Combine(Pty.TempFolder(), "app.package");
             TM4C123FirmwareLoader.CreatePackage(Metadata(), false, packagePath);
             var loader = new TM4C123FirmwareLoader(folder);
             string firmwareBin = Path.Combine(folder, "firmware.bin");
-            string imagePath = Path.Combine(TempFolder(), "image.bin");
+            string imagePath = Path.Combine(Pty.TempFolder(), "image.bin");
             File.WriteAllBytes(imagePath, new byte[] { 1, 2, 3 });
 
             loader.ConfigureLoader(imagePath);
@@ -156,9 +148,9 @@ namespace Tests
         [Fact]
         public void Msp430ImageIsLoadedThroughBslScripter()
         {
-            string folder = TempFolder();
+            string folder = Pty.TempFolder();
             File.Copy(Path.Combine(stubs, "BSL-scripter.exe"), Path.Combine(folder, "BSL-scripter.exe"));
-            string packagePath = Path.Combine(TempFolder(), "app.package");
+            string packagePath = Path.Combine(Pty.TempFolder(), "app.package");
             FirmwareLoader.CreatePackage(Metadata(), false, packagePath);
             var loader = new FirmwareLoader(folder);
 

@@ -8,13 +8,6 @@ namespace Tests
 {
     public class HelperTests
     {
-        static string tempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void PacketsAreReadBackInOrderByAReaderOfTheSameName()
         {
@@ -54,7 +47,7 @@ namespace Tests
         [Fact]
         public void LMFlashFolderNeedsTheProgramInAWritableFolder()
         {
-            string folder = tempFolder();
+            string folder = Pty.TempFolder();
             string missing = Path.Combine(folder, "missing");
             string flashPath = null;
 
@@ -71,7 +64,7 @@ namespace Tests
         [Fact]
         public void FileIsInUseOnlyWhileAnotherStreamHoldsIt()
         {
-            string path = Path.Combine(tempFolder(), "firmware.txt");
+            string path = Path.Combine(Pty.TempFolder(), "firmware.txt");
             File.WriteAllText(path, "@4400");
 
             using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))

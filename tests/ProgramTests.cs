@@ -15,8 +15,7 @@ namespace Tests
         [Fact]
         public void BadInputEndsWithErrInputArguments()
         {
-            // CodeBase, not Location: xunit runs a shadow copy of the assemblies.
-            string program = new Uri(typeof(LCMFirmwareUpdater.Program).Assembly.CodeBase).LocalPath;
+            string program = Pty.OutputPath("LCMFirmwareUpdater.exe");
             // Too few arguments, a port string that is no COM port, and a COM port that cannot
             // be opened here.
             foreach (string arguments in new[] { "", "CHECK_FOR_SENSOR /dev/ttyS0 some.package", "CHECK_FOR_SENSOR COM4 some.package" })
@@ -50,8 +49,7 @@ namespace Tests
         [Fact]
         public void LaunchRunsTheInstalledUpdaterAndReturnsItsCode()
         {
-            string launcher = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "..", "..", "..", "..", "stubs", "LCMFirmwareUpdater.appref-ms"));
+            string launcher = Pty.OutputPath("..", "..", "..", "..", "stubs", "LCMFirmwareUpdater.appref-ms");
             string folder = "/Programs/ValdeVex/LCMFirmwareUpdater";
             Directory.CreateDirectory(folder);
             Process.Start(new ProcessStartInfo("ln", $"-sfn \"{launcher}\" {folder}/LCMFirmwareUpdater.appref-ms")

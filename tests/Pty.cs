@@ -26,8 +26,7 @@ namespace Tests
         /// the machine's serial ports; a temporary path by default.</param>
         public Pty(string portPath = null)
         {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            string folder = TempFolder();
             PortPath = portPath ?? Path.Combine(folder, "port");
             devicePath = Path.Combine(folder, "device");
             socat = Process.Start(new ProcessStartInfo("socat",
@@ -58,6 +57,25 @@ namespace Tests
                 }
                 catch (Exception) { }
             });
+        }
+
+        /// <summary>
+        /// A new empty folder under the temporary folder.
+        /// </summary>
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// A path under the tests' output folder (xunit runs a shadow copy of the assemblies
+        /// elsewhere, without the data folder).
+        /// </summary>
+        public static string OutputPath(params string[] parts)
+        {
+            return Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Path.Combine(parts)));
         }
 
         public void Dispose()

@@ -7,17 +7,10 @@ namespace Tests
 {
     public class SettingsTests
     {
-        static string tempFolder()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
-        }
-
         [Fact]
         public void AppSettingsWriteDefaultsAndReadBackTheFilePath()
         {
-            string iniPath = Path.Combine(tempFolder(), "ValdeVex.ini");
+            string iniPath = Path.Combine(Pty.TempFolder(), "ValdeVex.ini");
 
             var settings = new AppSettings(iniPath);
             Assert.Equal(new[] { "[Application]", "AppName=Tests", "[FileSave]", "FilePath=C:\\" },
@@ -35,7 +28,7 @@ namespace Tests
             {
                 Environment.SetEnvironmentVariable("FTDI_DEVICES",
                     "ValdeVex ZFM2|Z2|" + zfm2.PortPath + ";ValdeVex ZFM|Z1|" + zfm.PortPath);
-                var config = new ValdeVexConfig("ZFM", tempFolder(), "ZfmSetup.ini");
+                var config = new ValdeVexConfig("ZFM", Pty.TempFolder(), "ZfmSetup.ini");
 
                 config.ScanForSensors("ZFM", true);
                 var sensors = config.ReadConfigZfm();

@@ -9,9 +9,7 @@ namespace Tests
 {
     public class SigmaDspTests
     {
-        // CodeBase, not Location: the runner loads a shadow copy of the test assembly, away from data/.
-        static readonly string schematicPath = Path.Combine(
-            Path.GetDirectoryName(new Uri(typeof(SigmaDspTests).Assembly.CodeBase).LocalPath), "data", "sigmadsp", "Schematic.xml");
+        static readonly string schematicPath = Pty.OutputPath("data", "sigmadsp", "Schematic.xml");
 
         [Fact]
         public void SchematicIsReadByBlockParameterAndByXPath()

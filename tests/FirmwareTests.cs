@@ -70,9 +70,11 @@ namespace Tests
                 pty.Answer(packet =>
                 {
                     packets.Add(packet);
-                    // Reads of m16 give 1234; every other command echoes its payload.
+                    // Reads of m16 give 1234 and reads of m32 123456; every other packet echoes
+                    // its payload.
                     string command = packet.Substring(1, 3);
-                    string payload = command == "m16" ? "1234" : packet.Substring(packet.IndexOf(':') + 1);
+                    string payload = command == "m16" ? "1234"
+                        : command == "m32" && !packet.Contains(",") ? "123456" : packet.Substring(packet.IndexOf(':') + 1);
                     return "$1" + command + payload + "\r\n";
                 });
                 EventAggregator.Instance.Publish(new ChannelSelectedMessage(new SensorChannel(1, "port", "ValdeVex ZFM2")));
@@ -83,9 +85,11 @@ namespace Tests
                 Assert.Equal(1234, symbolView.Value);
 
                 // calGain: 4 bytes at the start of info memory, 0x1800 (6144).
+                symbolPresenter.UpdateSymbolDetails("calGain");
+                Assert.Equal(123456, symbolView.Value);
                 symbolPresenter.SetVariableValue(0x1800, 70000);
 
-                Assert.Equal(new[] { "~m161:17410", "~m321:6144", "~imp1:0", "~m321:6144,70000", "~imp1:1" }, packets);
+                Assert.Equal(new[] { "~m161:17410", "~m321:6144", "~m321:6144", "~imp1:0", "~m321:6144,70000", "~imp1:1" }, packets);
             }
         }
 

@@ -139,10 +139,11 @@ namespace Tests
             Assert.True(loader.Stage("COM12", packagePath, false));
             Assert.Equal(File.ReadAllBytes(Path.Combine(data, "app.txt")), File.ReadAllBytes(firmwareBin));
             Assert.Equal("-d -b 115200 -c  12 firmware.bin", loader.ArgsString);
-            // The stand-in prints its steps but no SET_PC, which is what Load looks for.
-            Assert.False(loader.Load());
+            Assert.True(loader.Load());
             Assert.True(loader.CleanUp());
             Assert.False(File.Exists(firmwareBin));
+            // Without the staged image the loader exits 1.
+            Assert.False(loader.Load());
         }
 
         [Fact]

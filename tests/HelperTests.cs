@@ -19,7 +19,10 @@ namespace Tests
 
             Assert.True(reader.Available());
             Assert.Equal("$1png\r\n", reader.ReadNext());
+            // A packet already taken does not come back with the next write.
+            writer.Write("$1chn\r\n");
             Assert.Equal("$1ses1\r\n", reader.ReadNext());
+            Assert.Equal("$1chn\r\n", reader.ReadNext());
             Assert.False(reader.Available());
             Assert.Equal("", reader.ReadNext());
         }

@@ -18,6 +18,8 @@ namespace Tests
                 pty.Answer(packet =>
                 {
                     packets.Add(packet);
+                    if (packet.StartsWith("~png"))
+                        return null;
                     // "~drt7:115200" sets the rate, "~drt7:" asks for it.
                     string payload = packet.Substring(packet.IndexOf(':') + 1);
                     if (payload != "")
@@ -26,10 +28,12 @@ namespace Tests
                 });
                 var sensor = new TfmSensor(7, 7, "ValdeVex TFM");
 
+                // A command that gets no reply leaves the channel usable for the next ones.
+                Assert.False(sensor.Ping());
                 sensor.DataRate(115200);
 
                 Assert.Equal(115200, sensor.DataRate());
-                Assert.Equal(new[] { "~drt7:115200", "~drt7:" }, packets);
+                Assert.Equal(new[] { "~png7:", "~drt7:115200", "~drt7:" }, packets);
             }
         }
 

@@ -401,11 +401,9 @@ namespace DraraRia
                         // no channel digits would make uint.Parse throw.
                         Response.Channel = uint.Parse(Response.ChannelString);
                     }
-
-                    // The device is closed only when some bytes arrived. After a timeout with
-                    // nothing read, the handle opened in SendCommandFTDI stays open.
-                    fD.Close();
                 }
+
+                fD.Close();
             }
         }
 
@@ -485,11 +483,9 @@ namespace DraraRia
                         // expects one, because an empty ChannelString throws.
                         Response.Channel = uint.Parse(Response.ChannelString);
                     }
-
-                    // As in GetAsync, the device is closed only after a non-empty read. A timeout
-                    // leaves it open.
-                    fD.Close();
                 }
+
+                fD.Close();
             }
         }
 

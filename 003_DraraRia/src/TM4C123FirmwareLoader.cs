@@ -659,9 +659,7 @@ namespace DraraRia
             var exitCode = loaderProcess.ExitCode;
             exeOutputString = loaderProcess.StandardOutput.ReadToEnd();
 
-            // Success is judged only by "SET_PC" appearing in the loader's output. The exit code
-            // is read but not used for the decision.
-            if (exeOutputString.Contains("SET_PC") == true)
+            if (exitCode == 0)
             {
                 log.Info("Firmware load successful.");
                 loadedOK = true;

@@ -40,16 +40,15 @@ namespace DraraRia.Common
 
             try
             {
-                // The whole in-memory list is written each time, so packets that the reader has
-                // already removed come back with the next write.
-                packets.Add(pkt);
-
-                jsonPackets = JsonConvert.SerializeObject(packets);
-
                 LockManager.GetLock(filePath, () =>
                 {
                     try
                     {
+                        // Appended to the queue as it stands in the file, without the packets
+                        // that a reader has already taken.
+                        packets = JsonConvert.DeserializeObject<List<string>>(File.ReadAllText(filePath));
+                        packets.Add(pkt);
+                        jsonPackets = JsonConvert.SerializeObject(packets);
                         File.WriteAllText(filePath, jsonPackets);
                         success = true;
                     }

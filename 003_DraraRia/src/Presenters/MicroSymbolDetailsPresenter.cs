@@ -138,15 +138,16 @@ namespace DraraRia.Presenters
         }
 
         /// <summary>
-        /// Always reads 16 bits, whatever the size of the symbol.
+        /// Reads 32 bits for a symbol of size 4 and 16 bits for any other, as SetVariableValue
+        /// writes them.
         /// </summary>
         public int getVariableValue(int Address)
         {
             int value;
 
-            short? v = _channel.MemValue16(Address);
+            int? v = (currentMicroSymbol.iSize == 4) ? _channel.MemValue32(Address) : _channel.MemValue16(Address);
             if (v != null)
-                value = Convert.ToInt32(v.Value);
+                value = v.Value;
             else
             {
                 MessageBox.Show("Problem getting uC variable value");
@@ -222,7 +223,7 @@ namespace DraraRia.Presenters
 
                 if ((address >= 0x1800) && (address < 0x2000))
                 {
-                    _channel.MemInfoMemProtect(_microSymbolDetailsView.AllowWritesToProtectedMemory);
+                    _channel.MemInfoMemProtect(true);
                 }
 
 

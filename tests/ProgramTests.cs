@@ -12,32 +12,60 @@ namespace Tests
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ValdeVex", "LCMFirmwareUpdater", "ReturnCode.txt");
 
+        /// <summary>
+        /// Runs the program with these arguments in the working folder, with no input for its
+        /// closing prompt, and returns its output once it has exited.
+        /// </summary>
+        private static string Run(string arguments, string workingFolder, UpdaterReturnCode expected)
+        {
+            if (File.Exists(returnCodePath))
+                File.Delete(returnCodePath);
+            var startInfo = new ProcessStartInfo("mono", $"\"{Pty.OutputPath("LCMFirmwareUpdater.exe")}\" {arguments}")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                WorkingDirectory = workingFolder
+            };
+            startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (Process process = Process.Start(startInfo))
+            {
+                process.StandardInput.Close();
+                string output = process.StandardOutput.ReadToEnd();
+
+                Assert.True(process.WaitForExit(20000), output);
+                Assert.Equal((int)expected, process.ExitCode);
+                Assert.Equal(expected.ToString(), File.ReadAllText(returnCodePath));
+                return output;
+            }
+        }
+
         [Fact]
         public void BadInputEndsWithErrInputArguments()
         {
-            string program = Pty.OutputPath("LCMFirmwareUpdater.exe");
             // Too few arguments, a port string that is no COM port, and a COM port that cannot
             // be opened here.
             foreach (string arguments in new[] { "", "CHECK_FOR_SENSOR /dev/ttyS0 some.package", "CHECK_FOR_SENSOR COM4 some.package" })
-            {
-                if (File.Exists(returnCodePath))
-                    File.Delete(returnCodePath);
-                var startInfo = new ProcessStartInfo("mono", $"\"{program}\" {arguments}")
-                {
-                    UseShellExecute = false,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true
-                };
-                startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
-                using (Process process = Process.Start(startInfo))
-                {
-                    process.StandardInput.Close();
-                    string output = process.StandardOutput.ReadToEnd();
+                Run(arguments, Pty.TempFolder(), UpdaterReturnCode.ERR_INPUT_ARGUMENTS);
+        }
 
-                    Assert.True(process.WaitForExit(20000), output);
-                    Assert.Equal((int)UpdaterReturnCode.ERR_INPUT_ARGUMENTS, process.ExitCode);
-                    Assert.Equal("ERR_INPUT_ARGUMENTS", File.ReadAllText(returnCodePath));
-                }
+        /// <summary>
+        /// Mono opens COM4 as the file of that name in the working folder, here a link to a
+        /// pseudo-terminal.
+        /// </summary>
+        [Fact]
+        public void UpdateAlwaysEndsAfterThePrerequisites()
+        {
+            using (var pty = new Pty())
+            {
+                string folder = Pty.TempFolder();
+                Process.Start(new ProcessStartInfo("ln", $"-s \"{pty.PortPath}\" \"{folder}/COM4\"") { UseShellExecute = false }).WaitForExit();
+
+                string output = Run("UPDATE_ALWAYS COM4 path/app.bin", folder, UpdaterReturnCode.ERR);
+
+                Assert.Contains("State change to CHECKING_PREREQUISITES", output);
+                Assert.True(output.IndexOf("CHECKING_PREREQUISITES") < output.IndexOf("State change to CLEANUP"), output);
+                Assert.DoesNotContain("SCANNING", output);
             }
         }
 

@@ -9,7 +9,7 @@ using DraraRia.Views;
 namespace DraraRiaExample
 {
     /// <summary>
-    /// Prints the sensors found and selects the first.
+    /// Prints the sensors found and selects the first ZFM2.
     /// </summary>
     class ConsoleSensorHardwareView : ISensorHardwareView
     {
@@ -21,8 +21,9 @@ namespace DraraRiaExample
         {
             foreach (HardwareDevice device in sh.Sensors)
                 Console.WriteLine("Sensor: " + device.Description + " (" + device.FtdiSerialNumber + ") at " + device.PortString);
-            SelectedPortString = sh.Sensors[0].PortString;
-            SelectedDescription = sh.Sensors[0].Description;
+            HardwareDevice zfm2 = sh.Sensors.FirstOrDefault(device => SensorHardware.SensorCategory(device) == eSensorCategory.Zfm2);
+            SelectedPortString = zfm2?.PortString;
+            SelectedDescription = zfm2?.Description;
         }
     }
 

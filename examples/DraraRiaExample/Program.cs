@@ -37,7 +37,7 @@ namespace DraraRiaExample
             sensorPresenter.Scan();
             if (sensorView.SelectedPortString == null)
             {
-                Console.WriteLine("No ValdeVex sensor found");
+                Console.WriteLine("No ZFM2 sensor found");
                 return 2;
             }
 

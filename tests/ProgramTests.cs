@@ -66,6 +66,9 @@ namespace Tests
                 Assert.Contains("State change to CHECKING_PREREQUISITES", output);
                 Assert.True(output.IndexOf("CHECKING_PREREQUISITES") < output.IndexOf("State change to CLEANUP"), output);
                 Assert.DoesNotContain("SCANNING", output);
+
+                // Launch mode and port with no package: the default package name is taken.
+                Assert.Contains("State change to CHECKING_PREREQUISITES", Run("UPDATE_ALWAYS COM4", folder, UpdaterReturnCode.ERR));
             }
         }
 

@@ -81,6 +81,7 @@ namespace FirmwareUpdater
         {
 
             ComPortString = comPortString;
+            Target = target;
             switch(target)
             {
                 default:
@@ -137,12 +138,13 @@ namespace FirmwareUpdater
                 Process.Start(@"rundll32.exe", "dfshim.dll,ShOpenVerbApplication " + updaterURL);
                 bExists = File.Exists(applicationReferencePath);
                 Console.Write("Installing...");
+                DateTime installTimeStamp = DateTime.Now;
                 do
                 {
                     bExists = File.Exists(applicationReferencePath);
                     Console.Write(".");
                     Thread.Sleep(1000);
-                } while (bExists == false);
+                } while (bExists == false && (DateTime.Now - installTimeStamp).TotalSeconds < 300);
                 Console.Write(".");
                 if (bExists == true)
                 {
@@ -153,10 +155,14 @@ namespace FirmwareUpdater
                     resultString = " was not found. (2)";
                 }
                 Console.WriteLine(applicationReferencePath + resultString);
-                do { Thread.Sleep(200); } while (File.Exists(returnCodePath) == false);
-                string[] lines = File.ReadAllLines(returnCodePath);
-                this.ReturnCode = (UpdaterReturnCode)Enum.Parse(typeof(UpdaterReturnCode), lines[0]);
-                Console.WriteLine($"FirmwareUpdater process is completed with code {this.ReturnCode.ToString()}");
+                installTimeStamp = DateTime.Now;
+                do { Thread.Sleep(200); } while (File.Exists(returnCodePath) == false && (DateTime.Now - installTimeStamp).TotalSeconds < 20);
+                if (File.Exists(returnCodePath) == true)
+                {
+                    string[] lines = File.ReadAllLines(returnCodePath);
+                    this.ReturnCode = (UpdaterReturnCode)Enum.Parse(typeof(UpdaterReturnCode), lines[0]);
+                    Console.WriteLine($"FirmwareUpdater process is completed with code {this.ReturnCode.ToString()}");
+                }
             }
 
             try
@@ -202,7 +208,10 @@ namespace FirmwareUpdater
                             }
 
                         }
-                        Process.GetProcessById(processID).WaitForExit();
+                        if (processID != 0)
+                        {
+                            Process.GetProcessById(processID).WaitForExit();
+                        }
 
                         initialTimeStamp = DateTime.Now;
                         while (true)
@@ -240,6 +249,7 @@ namespace FirmwareUpdater
             catch(Exception e)
             {
                 Console.WriteLine(e.Message);
+                this.ReturnCode = UpdaterReturnCode.UNHANDLED_EXCEPTION;
             }
             finally
             {

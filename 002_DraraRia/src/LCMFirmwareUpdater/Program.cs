@@ -158,8 +158,8 @@ namespace LCMFirmwareUpdater
                 {
                     // Without ClickOnce, arg 0 is the exe path, so three entries means path,
                     // launch mode and port as a minimum. ClickOnce activation data has no such
-                    // entry and is not counted here.
-                    if (!ApplicationDeployment.IsNetworkDeployed && argArray.Count() < 3)
+                    // entry, so there two entries are the minimum.
+                    if (argArray.Count() < (ApplicationDeployment.IsNetworkDeployed ? 2 : 3))
                     {
                         log.Error("Not enough command line arguments provided, exiting...");
                         System.Console.WriteLine("Not enough command line arguments provided, exiting...");
@@ -188,16 +188,16 @@ namespace LCMFirmwareUpdater
                         var argStartIndex = ApplicationDeployment.IsNetworkDeployed ? 0 : 1;
 
 
-                        // With exactly two real arguments the launch mode was left out and they
-                        // are taken as port and package. The index is reset to 0, so port = arg[1]
-                        // and package = arg[2]. For a standalone run with path, port and package
-                        // that means port is read correctly, but arg[2] is out of range when only
-                        // three entries are present.
-                        if (argArray.Count() - argStartIndex == 2)
+                        // With exactly two real arguments that do not start with a launch mode,
+                        // the launch mode was left out and they are taken as port and package.
+                        // The index is moved back by one, so port = arg[argStartIndex + 1] is the
+                        // first real argument and the package the second. Two real arguments that
+                        // start with a launch mode are the launch mode and port, with no package.
+                        if (argArray.Count() - argStartIndex == 2 && !Enum.IsDefined(typeof(FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode), argArray[argStartIndex]))
                         {
                             //Assume that arg0 is updateString and not given, which is OK
                             version = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
-                            argStartIndex = 0;
+                            argStartIndex -= 1;
                         }
                         else
                         {
@@ -239,9 +239,10 @@ namespace LCMFirmwareUpdater
                             }
                         }
 
-                        // This sets firmwarePath only when the file exists. Otherwise firmwarePath
-                        // stays unset until STARTUP or STAGING recombines it.
-                        if (argArray[argStartIndex + 2] != null)
+                        // This sets firmwarePath to the given path, whether or not the file exists.
+                        // STARTUP keeps it only when the file exists. With no package argument the
+                        // default file name is used.
+                        if (argArray.Count() > argStartIndex + 2 && argArray[argStartIndex + 2] != null)
                         {
                             devicePath = Path.GetDirectoryName(argArray[argStartIndex + 2]);
                             filenameNew = Path.GetFileName(argArray[argStartIndex + 2]);
@@ -386,9 +387,10 @@ namespace LCMFirmwareUpdater
                             }
                             break;
                         case UpdaterState.STARTUP:
-                            // This replaces any package path taken from the arguments with the
-                            // Package folder beside the exe plus the given file name.
-                            firmwarePath = Path.Combine(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Package"), filenameNew);
+                            // A package path taken from the arguments is kept when the file is
+                            // there; otherwise the Package folder beside the exe plus the given
+                            // file name is used.
+                            firmwarePath = File.Exists(firmwarePath) ? firmwarePath : Path.Combine(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Package"), filenameNew);
 
                             ChangeState(UpdaterState.CHECKING_PREREQUISITES);
                             break;
@@ -496,9 +498,9 @@ namespace LCMFirmwareUpdater
                             log.Info("Staging...");
 
                             //Here we update the path to the Package to include the explicit filename apart the directory part..
-                            //it's possible that this path may not exist..
+                            //its folder is the one CHECKING found the package in..
 
-                            Helpers.VerifyPath(devicePath, filenameNew, ref firmwarePath);
+                            Helpers.VerifyPath(Path.GetDirectoryName(firmwarePath), filenameNew, ref firmwarePath);
 
                             if (loader.Stage(comPortString, firmwarePath, downloadFirmware))
                             {
@@ -510,10 +512,8 @@ namespace LCMFirmwareUpdater
                             {
                                 log.Info("Staging unsuccessful");
                                 MessageBox.Show("Staging unsuccessful, exiting.", "Firmware Updater", MessageBoxButtons.OK);
-                                // This returns straight away and skips CLEANUP, so no
-                                // ReturnCode.txt is written for a staging failure. The finally
-                                // block still runs.
-                                return (int)FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR_STAGING;
+                                ret = FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR_STAGING;
+                                ChangeState(UpdaterState.CLEANUP);
                             }
                             break;
                         }

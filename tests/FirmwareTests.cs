@@ -41,6 +41,9 @@ namespace Tests
 
             Assert.Equal("0x4400", service.Msp430Firmware.EntryPoint);
             Assert.Equal("0x4480", new Msp430Firmware(mpuPath).EntryPoint);
+            // From the linker XML: calGain's component was made by the linker, with no input file.
+            Assert.Equal(new[] { "bootCount@.TI.persistent", "calGain@.common" },
+                         new Msp430Firmware(mpuPath).SymbolsFromLinkInfoXml().Select(s => s.SymbolName + "@" + s.LogicalGroupName));
             // Local symbols, functions and groups other than .TI.persistent, .info* and
             // .TI.bound: are left out.
             Assert.Equal(new[] { "calGain", "bootCount", "dspProgram" }, service.MicrocontrollerSymbols.Select(s => s.SymbolName));

@@ -43,6 +43,19 @@ namespace Tests
             Assert.Equal(328u, package.UpdateFromFirmwareVersionNumber);
             Assert.True(package.bAllowUpdateFromAnyVersion);
             Assert.Equal(new[] { "LCM", "TM4C123" }, package.SensorDescriptionList);
+
+            // Without a password file the version rule and the sensor list are written all the same.
+            PackageMetadata noPassword = Metadata();
+            noPassword.PasswordPath = "";
+            Assert.True(FirmwareLoader.CreatePackage(noPassword, true, packagePath));
+            Assert.Equal(329u, FirmwareLoader.DeserializePackage(packagePath).FirmwareVersionNumber);
+            Assert.True(TM4C123FirmwareLoader.CreatePackage(noPassword, true, packagePath));
+            package = TM4C123FirmwareLoader.DeserializePackage(packagePath);
+            Assert.Null(package.Password);
+            Assert.Equal(329u, package.FirmwareVersionNumber);
+            Assert.Equal(328u, package.UpdateFromFirmwareVersionNumber);
+            Assert.True(package.bAllowUpdateFromAnyVersion);
+            Assert.Equal(new[] { "LCM", "TM4C123" }, package.SensorDescriptionList);
         }
 
         /// <summary>
@@ -144,6 +157,9 @@ namespace Tests
             Assert.False(File.Exists(firmwareBin));
             // Without the staged image the loader exits 1.
             Assert.False(loader.Load());
+            // A loader still running after 30 s is killed, and the load fails.
+            File.WriteAllText(Path.Combine(folder, "SFlash.exe"), "#!/bin/sh\nexec sleep 60\n");
+            Assert.False(loader.Load());
         }
 
         [Fact]
@@ -181,6 +197,11 @@ namespace Tests
             Assert.True(loader.CleanUp());
             Assert.False(File.Exists(Path.Combine(folder, "firmware.txt")));
             Assert.False(File.Exists(Path.Combine(folder, "bslScript.txt")));
+
+            // A tool still running after 30 s is killed, and the load fails.
+            File.WriteAllText(Path.Combine(folder, "BSL-scripter.exe"), "#!/bin/sh\necho $$ > tool.pid\nexec sleep 60\n");
+            Assert.False(scriptLoader.Load());
+            Assert.False(Directory.Exists("/proc/" + File.ReadAllText(Path.Combine(folder, "tool.pid")).Trim()));
         }
     }
 }

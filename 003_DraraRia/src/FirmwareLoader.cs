@@ -168,8 +168,7 @@ namespace DraraRia
         {
             // The package holds the password, default and wrong images. The latter two are read
             // from fixed-name files next to the password file, and if either is missing the whole
-            // call fails. Version numbers and the sensor list are only filled when PasswordPath is
-            // non-empty. Returns SerializePackage's result, or throws FirmwareLoaderException with
+            // call fails. Returns SerializePackage's result, or throws FirmwareLoaderException with
             // details only in the log.
             Package package = new Package();
             string passwordPathWrong = "pass32_fr59xx_wrong.txt";
@@ -233,12 +232,12 @@ namespace DraraRia
                     {
                         throw new FirmwareLoaderException("Path to password file " + packageMetadata.PasswordPath + " is invalid.");
                     }
-
-                    package.bAllowUpdateFromAnyVersion = bAllowUpdateFromAnyVersion;
-                    package.UpdateFromFirmwareVersionNumber = packageMetadata.VersionNumberOfBase;
-                    package.FirmwareVersionNumber = packageMetadata.FirmwareVersionNumber;
-                    package.SensorDescriptionList = packageMetadata.TargetSensorDescriptionList;
                 }
+
+                package.bAllowUpdateFromAnyVersion = bAllowUpdateFromAnyVersion;
+                package.UpdateFromFirmwareVersionNumber = packageMetadata.VersionNumberOfBase;
+                package.FirmwareVersionNumber = packageMetadata.FirmwareVersionNumber;
+                package.SensorDescriptionList = packageMetadata.TargetSensorDescriptionList;
                
                 return SerializePackage(package, packagePath);
             }
@@ -313,6 +312,7 @@ namespace DraraRia
 
             using (Process bslScripter = Process.Start(Info))
             {
+                var output = bslScripter.StandardOutput.ReadToEndAsync();
                 // Waits at most 20 s. A process still running after that is killed, either here
                 // when it stops responding or in the timeout branch below.
                 bslScripter.WaitForExit(20000);
@@ -361,7 +361,7 @@ namespace DraraRia
                         File.Delete(Path.Combine(BslScripterFolder, scripterTxtFile));
                     }
                 }
-                String consoleStr = bslScripter.StandardOutput.ReadToEnd();
+                String consoleStr = output.Result;
                 if (consoleStr.Contains("SET_PC"))
                 {
                     log.Info("Firmware load successful on " + comPortString);
@@ -410,8 +410,10 @@ namespace DraraRia
                     // password sequence, which expects pass32_wrong.txt and pass32_default.txt in
                     // the scripter folder.
                     passwordPath = "";
-                    _writePwdFile(package.PasswordWrong, scripterPwdWrongFile);
-                    _writePwdFile(package.PasswordDefault, scripterPwdDefaultFile);
+                    if (!_writePwdFile(package.PasswordWrong, scripterPwdWrongFile) || !_writePwdFile(package.PasswordDefault, scripterPwdDefaultFile))
+                    {
+                        return false;
+                    }
                 }
 
                 EntryPoint = package.EntryPoint;
@@ -460,7 +462,7 @@ namespace DraraRia
                 return true;
             } catch (Exception ex)
             {
-                log.Error("Cleanup after firmware load failed", ex.Message);
+                log.Error("Cleanup after firmware load failed:  " + ex.Message);
                 throw;
             }
         }
@@ -546,6 +548,7 @@ namespace DraraRia
             
             using (Process bslScripter = Process.Start(Info))
             {
+                var output = bslScripter.StandardOutput.ReadToEndAsync();
                 // Same 20 s limit as Load(string).
                 bslScripter.WaitForExit(20000);
                 if (!bslScripter.HasExited)
@@ -598,7 +601,7 @@ namespace DraraRia
                         File.Delete(Path.Combine(BslScripterFolder, scripterPwdFile));
                     }
                 }
-                String consoleStr = bslScripter.StandardOutput.ReadToEnd();
+                String consoleStr = output.Result;
                 if (consoleStr.Contains("SET_PC"))
                 {
                     log.Info("Firmware load successful on " + comPortString);
@@ -614,8 +617,7 @@ namespace DraraRia
         }
 
         /// <summary>
-        /// Runs ArgsString as it stands, with a 30 s wait and no kill. If the tool is still running
-        /// then, reading ExitCode throws InvalidOperationException.
+        /// Runs ArgsString as it stands, with a 30 s wait. A tool still running then is killed.
         /// </summary>
         public bool Load()
         {
@@ -633,10 +635,17 @@ namespace DraraRia
             Process loaderProcess = Process.Start(Info);
             
             string stdOut = String.Empty;
-            loaderProcess.WaitForExit(30000);
+            var output = loaderProcess.StandardOutput.ReadToEndAsync();
+            if (!loaderProcess.WaitForExit(30000))
+            {
+                log.Info("bslProcess timed out without exiting and was killed");
+                loaderProcess.Kill();
+                loaderProcess.WaitForExit();
+            }
             int exitCode = loaderProcess.ExitCode;
 
-            String consoleStr = loaderProcess.StandardOutput.ReadToEnd();
+            String consoleStr = output.Result;
+            loaderProcess.Dispose();
             if (consoleStr.Contains("SET_PC"))
             {
                 log.Info("Firmware load successful.");

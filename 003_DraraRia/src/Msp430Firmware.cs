@@ -66,11 +66,10 @@ namespace DraraRia
 				if (File.Exists(_firmwarePath))
 				{
 					// Only the first line is checked, and it only needs to contain "@" to count as
-					// TI-TXT. An empty file gives a null line, which is caught below and rethrown
-					// as a FirmwareException.
+					// TI-TXT. An empty file gives a null line and is refused like any other.
 					var tgtTxt = File.OpenText(_firmwarePath);
 					var ln1 = tgtTxt.ReadLine();
-					if (ln1.Contains("@"))
+					if (ln1 != null && ln1.Contains("@"))
 					{
 						TxtPath = _firmwarePath;
 						TxtFound = true;
@@ -332,8 +331,6 @@ namespace DraraRia
 					if (symbol.hasObjectComponentRef)
 					{
 						symbol.ObjectComponentRef = GetObjectComponentRefFromSymbol(root, symbol.sId);
-						// GetObjectComponentFromXML reads input_file_ref unconditionally, so a
-						// referenced component that lacks one throws, which ends the whole method.
 						var temp = GetObjectComponentFromXML(root, symbol.ObjectComponentRef, symbol.Address);
 						if (temp.hasInputFileRef)
 						{
@@ -463,7 +460,7 @@ namespace DraraRia
 					bInitialized = !(((string)ob.Element("uninitialized")) == "true"),
 					sId = (string)ob.Attribute("id"),
 					hasInputFileRef = ob.Element("input_file_ref") != null,
-					sInputFileRef = ob.Element("input_file_ref").Attribute("idref").Value
+					sInputFileRef = ob.Element("input_file_ref") != null ? ob.Element("input_file_ref").Attribute("idref").Value : ""
 				}).ToList());
 			return eInputFile.First();
 		}

@@ -53,6 +53,7 @@ namespace DraraRia
             process.BeginErrorReadLine();
             // WaitForExit with no timeout blocks until the child ends.
             process.WaitForExit();
+            process.Dispose();
 
             // Success is judged by whether anything was written to stderr, not by the exit code; a
             // program that only warns on stderr is reported as failed.

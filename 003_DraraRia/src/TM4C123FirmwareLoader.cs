@@ -267,12 +267,12 @@ namespace DraraRia
                     {
                         throw new TM4C123FirmwareLoaderException("Path to password file " + packageMetadata.PasswordPath + " is invalid.");
                     };
-
-                    package.bAllowUpdateFromAnyVersion = bAllowUpdateFromAnyVersion;
-                    package.UpdateFromFirmwareVersionNumber = packageMetadata.VersionNumberOfBase;
-                    package.FirmwareVersionNumber = packageMetadata.FirmwareVersionNumber;
-                    package.SensorDescriptionList = packageMetadata.TargetSensorDescriptionList;
                 };
+
+                package.bAllowUpdateFromAnyVersion = bAllowUpdateFromAnyVersion;
+                package.UpdateFromFirmwareVersionNumber = packageMetadata.VersionNumberOfBase;
+                package.FirmwareVersionNumber = packageMetadata.FirmwareVersionNumber;
+                package.SensorDescriptionList = packageMetadata.TargetSensorDescriptionList;
                      
                 return SerializePackage(package, packagePath);
             }
@@ -357,6 +357,7 @@ namespace DraraRia
             double dblMSTaken;
             using (Process loaderProcess = Process.Start(startInfo))
             {
+                var output = loaderProcess.StandardOutput.ReadToEndAsync();
                 // Waits at most 30 s. The code after this handles a loader that is still running
                 // at that point.
                 loaderProcess.WaitForExit(30000);
@@ -394,15 +395,15 @@ namespace DraraRia
                 else
                 {
                     log.Info("loaderProcess timed out without exiting and was killed");
-                    exeOutputString = loaderProcess.StandardOutput.ReadToEnd();
-                    log.Error("Loader process timed out.");
-                    log.Info("Process output:  ");
-                    log.Info(exeOutputString);
                     loaderProcess.Kill();
                     while (!loaderProcess.HasExited)
                     {
                         System.Threading.Thread.Sleep(5);
                     }
+                    exeOutputString = output.Result;
+                    log.Error("Loader process timed out.");
+                    log.Info("Process output:  ");
+                    log.Info(exeOutputString);
                     if (File.Exists(System.IO.Path.Combine(FlashLoaderFolder, loaderTempBinFile)))
                     {
                         File.Delete(System.IO.Path.Combine(FlashLoaderFolder, loaderTempBinFile));
@@ -417,7 +418,7 @@ namespace DraraRia
                 {
                     dblMSTaken = (new TimeSpan(DateTime.Now.Ticks) - new TimeSpan(dt.Ticks)).TotalMilliseconds;
                 } while (dblMSTaken < 500); // Yield time for flush logging output.
-                exeOutputString = loaderProcess.StandardOutput.ReadToEnd();
+                exeOutputString = output.Result;
                 log.Info("loaderProcess returned: ");
                 if (exeOutputString != "")
                 {
@@ -501,9 +502,7 @@ namespace DraraRia
             }
             catch (Exception ex)
             {
-                // The exception message is passed as an extra argument to the logger, not appended
-                // to the text.
-                log.Error("Cleanup after firmware load failed", ex.Message);
+                log.Error("Cleanup after firmware load failed:  " + ex.Message);
                 throw;
             }
         }
@@ -655,9 +654,17 @@ namespace DraraRia
             Process loaderProcess = Process.Start(loaderProcessStartInfo);
 
             string exeOutputString = string.Empty;
+            var output = loaderProcess.StandardOutput.ReadToEndAsync();
             bool processCompleted = loaderProcess.WaitForExit(30000); // Stop waiting after 30sec, should be ample
+            if (!processCompleted)
+            {
+                log.Info("loaderProcess timed out without exiting and was killed");
+                loaderProcess.Kill();
+                loaderProcess.WaitForExit();
+            }
             var exitCode = loaderProcess.ExitCode;
-            exeOutputString = loaderProcess.StandardOutput.ReadToEnd();
+            exeOutputString = output.Result;
+            loaderProcess.Dispose();
 
             if (exitCode == 0)
             {

@@ -163,10 +163,11 @@ namespace DraraRia.BusinessLogic
             }
             catch (Exception ex)
             {
-                // msp430FirmwarePath and the symbol list keep whatever they held before the
-                // exception.
+                // msp430FirmwarePath and the symbol list keep whatever they held when the exception
+                // came, and IsValid is cleared.
                 result = false;
-                log.Error("Exception in FirmwareService:  ", ex.Message);
+                IsValid = false;
+                log.Error("Exception in FirmwareService:  " + ex.Message);
                 MessageBox.Show("Error selecting firmware file or cannot find one of the support files", "Firmware Service error");
             }
 
@@ -220,8 +221,10 @@ namespace DraraRia.BusinessLogic
 
                 return result;
             }
-            catch
+            catch (Exception ex)
             {
+                log.Error("Exception in validateSelectedTiTxtFile:  " + ex.Message);
+                msp430Firmware = null;
                 return result;
             }
         }

@@ -47,10 +47,11 @@ namespace Tests
 
         /// <summary>
         /// Plays the TM4C123 serial boot loader: ACK (0xCC) to each packet, a status packet
-        /// (COMMAND_RET_SUCCESS) after the ACK to GET_STATUS, NAK (0x33) to DOWNLOAD when told to.
+        /// (COMMAND_RET_SUCCESS) after the ACK to GET_STATUS, with a wrong checksum when told to,
+        /// NAK (0x33) to DOWNLOAD when told to.
         /// Returns the data of each packet received, up to RESET or the NAK.
         /// </summary>
-        private static List<byte[]> PlayBootLoader(SerialPort device, bool nakDownload)
+        private static List<byte[]> PlayBootLoader(SerialPort device, bool nakDownload, bool badStatus = false)
         {
             var packets = new List<byte[]>();
             while (true)
@@ -72,8 +73,8 @@ namespace Tests
                 device.Write(new byte[] { 0xCC }, 0, 1);
                 if (packet[0] == 0x23)
                 {
-                    device.Write(new byte[] { 3, 0x40, 0x40 }, 0, 3);
-                    Assert.Equal(0xCC, device.ReadByte());
+                    device.Write(new byte[] { 3, (byte)(badStatus ? 0 : 0x40), 0x40 }, 0, 3);
+                    Assert.Equal(badStatus ? 0x33 : 0xCC, device.ReadByte());
                 }
             }
         }
@@ -119,6 +120,14 @@ namespace Tests
 
                 Assert.False(loader.LoadFromStaged(pty.PortPath, ref attempts));
                 Assert.True(device.Wait(5000));
+            }
+
+            // So does a status packet whose checksum does not match, which is NAKed.
+            using (var pty = new Pty())
+            {
+                Task.Run(() => PlayBootLoader(pty.Device, false, true));
+
+                Assert.False(loader.LoadFromStaged(pty.PortPath, ref attempts));
             }
         }
 

@@ -19,7 +19,9 @@ namespace Tests
                 {
                     packets.Add(packet);
                     if (packet.StartsWith("~png"))
-                        return null;
+                        return packets.Count == 1 ? null : "$7\r\n";
+                    if (packet.StartsWith("~lck"))
+                        return "$7lck\r\n";
                     // "~drt7:115200" sets the rate, "~drt7:" asks for it.
                     string payload = packet.Substring(packet.IndexOf(':') + 1);
                     if (payload != "")
@@ -30,10 +32,14 @@ namespace Tests
 
                 // A command that gets no reply leaves the channel usable for the next ones.
                 Assert.False(sensor.Ping());
+                // Nor does a reply too short to hold a command.
+                Assert.False(sensor.Ping());
                 sensor.DataRate(115200);
 
                 Assert.Equal(115200, sensor.DataRate());
-                Assert.Equal(new[] { "~png7:", "~drt7:115200", "~drt7:" }, packets);
+                // A lock state that is no number reads as unlocked.
+                Assert.False(sensor.IsLocked());
+                Assert.Equal(new[] { "~png7:", "~png7:", "~drt7:115200", "~drt7:", "~lck7:" }, packets);
             }
         }
 
@@ -57,6 +63,17 @@ namespace Tests
             Assert.True(response.ParseSuccessful);
             Assert.False(response.IsComplete);
             Assert.Equal("drt", response.CommandString);
+
+            // Set as the received reply, it is delivered on channel 0.
+            uint channel = 9;
+            response.ResponseReceived += (sender, args) => channel = args.Channel;
+            response.SetResponse("$drtfast\r\n");
+            Assert.Equal(0u, channel);
+
+            // A partial reply carries nothing of the reply parsed before it.
+            response.ResponseString = "$7drt96";
+            Assert.Equal("", response.Parse());
+            Assert.Equal("", response.CommandString);
         }
 
         [Fact]

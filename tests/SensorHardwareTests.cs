@@ -57,6 +57,8 @@ namespace Tests
                 try
                 {
                     SensorHardware found = presenter.Scan();
+                    // The one sensor found is connected before it is selected.
+                    Assert.True(service.SensorIsConnected());
                     presenter.OnSensorHardwareSelectionChanged(view.SelectedPortString, view.SelectedDescription);
 
                     Assert.Same(found, view.Sensors);
@@ -64,6 +66,11 @@ namespace Tests
                     Assert.NotNull(service.Zfm2);
                     Assert.Equal(Port, published.PortString);
                     Assert.Equal("Z1", published.FtdiSerialNumber);
+
+                    // A channel the sensor does not have is not selected.
+                    service.Zfm2.AddChannel(new SensorChannel(3, Port, "ValdeVex ZFM2"));
+                    Assert.False(service.SetSelectedChannel(4));
+                    Assert.Null(service.SelectedChannel);
                 }
                 finally
                 {

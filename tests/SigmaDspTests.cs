@@ -28,6 +28,12 @@ namespace Tests
             Assert.Equal(new[] { "DC1 DCInpAlg1 20", "Tone1 sin_lookupAlg19401mask 21", "Tone1 sin_lookupAlg19401increment 22",
                                  "Tone1 sin_lookupAlg19401ison 23", "Gain1 Gain1940AlgNS1target 40" },
                 SigmaDsp.XmlParameters(schematicPath).Select(p => p.BlockName + " " + p.Name + " " + p.Address));
+            // A block without parameters adds none.
+            string path = Path.Combine(Pty.TempFolder(), "Schematic.xml");
+            File.WriteAllText(path, "<Schematic><IC><Module><CellName>Mute1</CellName><Algorithm><AlgoName>MuteAlg</AlgoName></Algorithm></Module>"
+                + "<Module><CellName>DC1</CellName><Algorithm><ModuleParameter><Name>DCInpAlg1</Name><Address>20</Address><Size>4</Size>"
+                + "</ModuleParameter></Algorithm></Module></IC></Schematic>");
+            Assert.Equal(new[] { "DC1 DCInpAlg1 20" }, SigmaDsp.XmlParameters(path).Select(p => p.BlockName + " " + p.Name + " " + p.Address));
             // The last IC names the schematic; only the reserved registers are kept.
             var dsp = new SigmaDspSchematic(schematicPath);
             Assert.Equal("IC 2 ADAU1452", dsp.Name + " " + dsp.DspType);

@@ -142,9 +142,8 @@ namespace DraraRia
             Response.CommandString = CommandString;
             Response.PacketString = ResponseString;
             Response.ChannelString = ChannelString;
-            // uint.Parse throws when the reply had no channel digits (ChannelString is "") or when
-            // the parse exited early and left ChannelString unset.
-            Response.Channel = uint.Parse(Response.ChannelString);
+            // A reply with no channel digits, or one the parse dropped, gives channel 0.
+            Response.Channel = uint.TryParse(Response.ChannelString, out uint channel) ? channel : 0;
 
             var args = new ResponseEventArgs(packetString, Response.CommandString, Response.PayloadString, Response.Channel);
             OnResponseReceived(args);
@@ -172,9 +171,9 @@ namespace DraraRia
             else
             {
                 log.Info("Description is null, closing FTDI connection");
-                // With an empty description, Close's status decides the path. If Close returns
-                // FT_OK, the code below still configures and writes to the device.
-                ftStatus = fD.Close();
+                // With an empty description there is no device to open, so nothing is sent.
+                fD.Close();
+                ftStatus = FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
             }
 
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
@@ -226,7 +225,8 @@ namespace DraraRia
             else
             {
                 log.Info("Description is null, closing FTDI connection");
-                ftStatus = fD.Close();
+                fD.Close();
+                ftStatus = FTDI.FT_STATUS.FT_DEVICE_NOT_FOUND;
             }
 
             if (ftStatus == FTDI.FT_STATUS.FT_OK)
@@ -254,8 +254,11 @@ namespace DraraRia
         {
             log.Info(Helpers.GetTraceMessage(" ", "Parse") + "  "); ;
 
-            // With no terminator yet, the buffer is partial. The fields keep their values from the
-            // last parse, and the stale PayloadString is returned.
+            // Each parse starts from empty fields, so a partial or dropped reply never carries the
+            // command, channel and payload of the last one.
+            CommandString = ChannelString = PayloadString = "";
+
+            // With no terminator yet, the buffer is partial, and an empty payload is returned.
             if (!ResponseString.Contains(TerminationString))
             {
                 IsComplete = false;
@@ -297,6 +300,14 @@ namespace DraraRia
 
                     int endPos = ResponseString.IndexOf(TerminationString);
 
+                    // Fewer than three characters before the first "\r\n" hold no command code:
+                    // the buffer is dropped like the ones above.
+                    if (endPos - startPos < 3)
+                    {
+                        Done = true;
+                        return "";
+                    }
+
                     // Everything between the channel digits and the first "\r\n" is the command
                     // plus payload. With no channel digits, startPos 1 skips only the header
                     // character. An empty buffer never gets here, because it has no terminator.
@@ -312,8 +323,6 @@ namespace DraraRia
                     }
 
                     // The command is always the first three characters after the channel number.
-                    // If fewer than three remain, Substring throws, so every reply must carry a
-                    // full command code.
                     int commandLength = 3;   // unusual but true
                     CommandString = parseString.Substring(0, commandLength);
                     PayloadString = parseString.Substring(commandLength, parseString.Length - commandLength);
@@ -398,8 +407,8 @@ namespace DraraRia
                     if( channelNumberExpected )
                     { 
                         // Callers that pass channelNumberExpected = false skip this. A reply with
-                        // no channel digits would make uint.Parse throw.
-                        Response.Channel = uint.Parse(Response.ChannelString);
+                        // no channel digits gives channel 0.
+                        Response.Channel = uint.TryParse(Response.ChannelString, out uint channel) ? channel : 0;
                     }
                 }
 
@@ -480,8 +489,8 @@ namespace DraraRia
                     if (channelNumberExpected)
                     {
                         // Same rule as in GetAsync: the channel is parsed only when the caller
-                        // expects one, because an empty ChannelString throws.
-                        Response.Channel = uint.Parse(Response.ChannelString);
+                        // expects one, and an empty ChannelString gives channel 0.
+                        Response.Channel = uint.TryParse(Response.ChannelString, out uint channel) ? channel : 0;
                     }
                 }
 
@@ -526,8 +535,8 @@ namespace DraraRia
 
                 // Returns the text between the first startString and the first endString after it.
                 // For example, "a[x]b" with "[" and "]" gives "x". If endString appears only
-                // before startString, IndexOf returns -1 and Substring throws.
-                return (s.Substring(startPos, endPos - startPos));
+                // before startString, the result is empty.
+                return (endPos < 0 ? string.Empty : s.Substring(startPos, endPos - startPos));
             }
             else return string.Empty;
         }
@@ -629,7 +638,7 @@ namespace DraraRia
             Response.PacketString = ResponseString;
             Response.ChannelString = ChannelString;
 
-            Response.Channel = uint.Parse(Response.ChannelString);
+            Response.Channel = uint.TryParse(Response.ChannelString, out uint channel) ? channel : 0;
 
             fD.Close();
 

@@ -139,7 +139,8 @@ public static class TM4C123PacketHandler
         if (CheckSum(Data, size) != ucChkSum)
         {
             size = 0;
-            return NakPacket();
+            NakPacket();
+            return false;
         }
 
         return (AckPacket());

@@ -5,8 +5,8 @@ using System.Threading;
 public static class UartMembers
 {
     /// <summary>
-    /// One port is shared by every caller of this class; OpenUART replaces it without closing the
-    /// earlier one.
+    /// One port is shared by every caller of this class; OpenUART closes the earlier one and
+    /// replaces it.
     /// </summary>
     static SerialPort _serialPort;
     /// <summary>
@@ -18,6 +18,7 @@ public static class UartMembers
     public static bool OpenUART(ref string comPortString, UInt32 ulBaudRate)
     {
         bool bResult = false;
+        _serialPort?.Close();
         _serialPort = new SerialPort();
         try
         {

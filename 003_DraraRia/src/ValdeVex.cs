@@ -257,9 +257,8 @@ namespace DraraRia
 				if (algorithmNode != null)
 				{
 					// Only the first ModuleParameter is checked for children. If it has any, every
-					// ModuleParameter is read. An Algorithm without a ModuleParameter makes the
-					// indexer return null and this line throw.
-					if (algorithmNode["ModuleParameter"].HasChildNodes)
+					// ModuleParameter is read. An Algorithm without a ModuleParameter adds none.
+					if (algorithmNode["ModuleParameter"]?.HasChildNodes == true)
 					{
 						var parameterNodeList = algorithmNode.SelectNodes("ModuleParameter");
 						foreach (XmlNode reg in parameterNodeList)
@@ -539,9 +538,8 @@ namespace DraraRia
 		public bool IsLocked(int? channel = null)
 		{
 			var result = sendCommandForIntResult("lck", channel);
-			// Unlike DataRate, a missing answer is not mapped here: .Value on a null result throws
-			// InvalidOperationException. Any nonzero answer counts as locked.
-			return ( result.Value != 0 ? true : false);
+			// As in DataRate, a missing answer reads as 0. Any nonzero answer counts as locked.
+			return ( (result ?? 0) != 0 ? true : false);
 		}
 	}
 

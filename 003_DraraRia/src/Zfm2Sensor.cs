@@ -164,7 +164,7 @@ namespace DraraRia
                 try
                 {
                     this.CloseSession(0);
-                    for (int ch = 1; ch < _maxChannelNumber; ++ch)
+                    for (int ch = 1; ch <= _maxChannelNumber; ++ch)
                     {
                         SensorChannel sensorChannelTemp = new SensorChannel(ch, Connection.PortString, Connection.Description);
                         if (sensorChannelTemp.Ping())

@@ -130,9 +130,19 @@ namespace DraraRia.BusinessLogic
 					{
 						// just one sensor connected            
 						_selectedDevice = sensorHardware.Sensors.FirstOrDefault();
-						// With exactly one sensor no Zfm2, Tfm or Zfm object is built here;
-						// SetSelectedDevice builds it.
 						eSensorCategory sensorCategory = SensorHardware.SensorCategory(_selectedDevice);
+						if (sensorCategory == eSensorCategory.Zfm2)
+						{
+							Zfm2 = new Zfm2Sensor(_selectedDevice);
+						}
+						if (sensorCategory == eSensorCategory.Tfm)
+						{
+							Tfm = new TfmSensor(999, _selectedDevice.PortNumber, _selectedDevice.Description);
+						}
+						if (sensorCategory == eSensorCategory.Zfm)
+						{
+							Zfm = new ZfmSensor(null, _selectedDevice.PortString, _selectedDevice.FtdiSerialNumber, _selectedDevice.Description);
+						}
 					} 
                 }
 				// Subscribers receive the same SensorHardware instance this method returns.
@@ -185,8 +195,11 @@ namespace DraraRia.BusinessLogic
                     result = true;
                 }
             }
-            // This runs whether or not the selection succeeded, so it rewires whatever channel
-            // _selectedChannel holds, which must not be null.
+            // A failed selection leaves the selected channel as it was.
+            if (!result)
+            {
+                return result;
+            }
             _selectedChannel.Connection = Zfm2.Connection;
 			_selectedChannel.ConnectionDescription = Zfm2.ConnectionDescription;
             _selectedChannel.CommandResponse.connection = Zfm2.Connection;

@@ -34,10 +34,14 @@ namespace DraraRia.Events
 
             if (this.subscriptions.TryGetValue(typeof(T), out messageSubscribers))
             {
-                // Works on a snapshot so handlers can subscribe or unsubscribe while a message is
-                // delivered. Adding a subscriber can still race with this copy, because the copy
-                // is taken without the lock.
-                foreach (var action in messageSubscribers.ToArray())
+                // Works on a snapshot, taken under the list's lock, so handlers can subscribe or
+                // unsubscribe while a message is delivered.
+                object[] handlers;
+                lock (messageSubscribers)
+                {
+                    handlers = messageSubscribers.ToArray();
+                }
+                foreach (var action in handlers)
                 {
                     var messageHandler = (Action<T>)action;
                     // Handlers run on the publisher's thread, one after another; an exception in

@@ -87,6 +87,8 @@ namespace Tests
                 // calGain: 4 bytes at the start of info memory, 0x1800 (6144).
                 symbolPresenter.UpdateSymbolDetails("calGain");
                 Assert.Equal(123456, symbolView.Value);
+                // A symbol whose address holds the same digits, 0x11800, is not taken for calGain.
+                firmwareService.MicrocontrollerSymbols.Add(new Symbol { SymbolName = "gainTable", Address = "0x11800", iSize = 2 });
                 symbolPresenter.SetVariableValue(0x1800, 70000);
 
                 Assert.Equal(new[] { "~m161:17410", "~m321:6144", "~m321:6144", "~imp1:0", "~m321:6144,70000", "~imp1:1" }, packets);

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using DraraRia;
 using DraraRia.Common;
 using Xunit;
@@ -25,6 +29,32 @@ namespace Tests
             Assert.Equal("$1chn\r\n", reader.ReadNext());
             Assert.False(reader.Available());
             Assert.Equal("", reader.ReadNext());
+
+            // A reader taking packets while a writer appends them gets each once, in order.
+            Task writing = Task.Run(() =>
+            {
+                for (int i = 0; i < 300; i++)
+                    writer.Write("$1png" + i + "\r\n");
+            });
+            var read = new List<string>();
+            while (!writing.IsCompleted || reader.Available())
+            {
+                string pkt = reader.ReadNext();
+                if (pkt != "")
+                    read.Add(pkt);
+            }
+            Assert.Equal(Enumerable.Range(0, 300).Select(i => "$1png" + i + "\r\n"), read);
+
+            // Threads locking the same file never run their actions at the same time.
+            int holders = 0, overlaps = 0;
+            Parallel.For(0, 100000, i => LockManager.GetLock("HelperTests", () =>
+            {
+                if (Interlocked.Increment(ref holders) > 1)
+                    Interlocked.Increment(ref overlaps);
+                Thread.SpinWait(10);
+                Interlocked.Decrement(ref holders);
+            }));
+            Assert.Equal(0, overlaps);
         }
 
         [Fact]

@@ -109,6 +109,20 @@ namespace Tests
                     Assert.Equal(new int?[] { 3, 5 }, reloaded.Select(ch => ch.ChannelNumber));
                     Assert.All(reloaded, ch => Assert.Equal(Port, ch.Connection.PortString));
                     Assert.All(reloaded, ch => Assert.Equal("ValdeVex ZFM2", ch.Connection.Description));
+
+                    // A tag with no file yet starts with no channels; a save that cannot write (a
+                    // folder where the file goes) is reported; a number not in the list gives none.
+                    string tag = "SensorHardwareTests-" + Guid.NewGuid().ToString("N");
+                    string path = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ValdeVex", "Gen3Mini", tag + ".json");
+                    System.IO.Directory.CreateDirectory(path);
+                    var repository = new ChannelJsonRepository(tag);
+                    repository.AddChannel(service.Channels[1]);
+                    Assert.Equal(new int?[] { 5 }, repository.Channels.Select(ch => ch.ChannelNumber));
+                    Assert.False(repository.SaveChannels(service.Channels));
+                    Assert.False(repository.Exists);
+                    Assert.Equal(3, repository.GetChannel(3).ChannelNumber);
+                    Assert.Null(repository.GetChannel(4));
+                    System.IO.Directory.Delete(path);
                 }
                 finally
                 {

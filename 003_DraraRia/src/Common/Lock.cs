@@ -29,32 +29,37 @@ namespace DraraRia.Common
         {
             lobj myLock = null;
 
-            // The count is changed outside any lock, so two threads can lose an increment and the
-            // entry may be removed while it is still in use.
-            if (_locks.TryGetValue(filename.ToLower(), out myLock))
+            // The lookup, the add and the count change are one step under _locks, as is Unlock,
+            // so every caller gets the entry in the dictionary and it is removed only when unused.
+            lock (_locks)
             {
+                if (_locks.TryGetValue(filename.ToLower(), out myLock))
+                {
+                    myLock.count = myLock.count + 1;
+                    return myLock;
+                }
+
+                myLock = new lobj();
+
+                _locks.TryAdd(filename.ToLower(), myLock);
+
                 myLock.count = myLock.count + 1;
                 return myLock;
             }
-
-            myLock = new lobj();
-
-            // If another thread adds an entry first, TryAdd fails and this caller locks an object
-            // that is not in the dictionary.
-            _locks.TryAdd(filename.ToLower(), myLock);
-
-            myLock.count = myLock.count + 1;
-            return myLock;
         }
 
         public static void GetLock(string filename, Action action)
         {
-            // If the action throws, Unlock is skipped and the count stays raised, so the entry is
-            // never removed.
             lock (GetLock(filename))
             {
-                action.Invoke();
-                Unlock(filename);
+                try
+                {
+                    action.Invoke();
+                }
+                finally
+                {
+                    Unlock(filename);
+                }
             }
         }
 
@@ -62,11 +67,14 @@ namespace DraraRia.Common
         {
             lobj myLock = null;
 
-            if (_locks.TryGetValue(filename.ToLower(), out myLock))
+            lock (_locks)
             {
-                myLock.count = myLock.count - 1;
-                if (myLock.count == 0)
-                    _locks.TryRemove(filename.ToLower(), out myLock);
+                if (_locks.TryGetValue(filename.ToLower(), out myLock))
+                {
+                    myLock.count = myLock.count - 1;
+                    if (myLock.count == 0)
+                        _locks.TryRemove(filename.ToLower(), out myLock);
+                }
             }
         }
 

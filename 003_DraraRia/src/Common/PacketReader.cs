@@ -30,34 +30,32 @@ namespace DraraRia.Common
 
             try
             {
-                // The read and the later write are locked separately, so a writer can change the
-                // file in between and that change gets overwritten.
+                // The read and the write-back share one lock, so no writer can change the file
+                // in between.
                 LockManager.GetLock(filePath, () =>
                 {
                     jsonPackets = File.ReadAllText(filePath);
-                });
 
-                // Oldest first: the first element is taken and the rest is written back.
-                packets = JsonConvert.DeserializeObject<List<string>>(jsonPackets);
+                    // Oldest first: the first element is taken and the rest is written back.
+                    packets = JsonConvert.DeserializeObject<List<string>>(jsonPackets);
 
-                if (packets.Count > 0)
-                {
-                    pkt = packets.First();
-                    packets.RemoveAt(0);
-
-                    jsonPackets = JsonConvert.SerializeObject(packets);
-                   
-                    LockManager.GetLock(filePath, () =>
+                    if (packets.Count > 0)
                     {
+                        pkt = packets.First();
+                        packets.RemoveAt(0);
+
+                        jsonPackets = JsonConvert.SerializeObject(packets);
+
                         File.WriteAllText(filePath, jsonPackets);
-                    });
-                }
+                    }
+                });
 
                 return pkt;
             }
             catch
             {
-                return pkt;
+                // A packet taken but not written back stays in the file, so it is not returned.
+                return "";
             }
         }
 

@@ -14,7 +14,7 @@ namespace DraraRia.Model
     {
         private readonly string _jsonFilePath;
         private bool _exists { get; set; }
-        private List<SensorChannel> _channels;
+        private List<SensorChannel> _channels = new List<SensorChannel>();
         private Zfm2Sensor _zfm2Sensor;
 
         private string JsonFilePath(string tag)
@@ -48,8 +48,7 @@ namespace DraraRia.Model
             _jsonFilePath = JsonFilePath(tag);
             _exists = exists();
 
-            // When the file is missing, _channels stays null, so Channels, GetChannel, AddChannel,
-            // RemoveChannel and ClearAllChannels fail until SaveChannels is called.
+            // When the file is missing, _channels stays empty until channels are added or saved.
             if (_exists)
             {
                 string jsonString = File.ReadAllText(_jsonFilePath);
@@ -88,11 +87,12 @@ namespace DraraRia.Model
             bool retval = false;
             try
             {
-                // Save swallows its own exceptions and the result is ignored, so this always
-                // reports true and marks the file as existing.
-                Save(_zfm2Sensor);
-                _exists = true;
-                retval = true;
+                // Save swallows its own exceptions and reports them as false.
+                if (Save(_zfm2Sensor))
+                {
+                    _exists = true;
+                    retval = true;
+                }
             }
             catch
             {
@@ -105,8 +105,7 @@ namespace DraraRia.Model
         public IList<SensorChannel> Channels
         {
             get { return _channels; }
-            // The cast throws when the value is some IList other than List.
-            set { _channels = (List<SensorChannel>)value; }
+            set { _channels = value.ToList(); }
         }
 
         public void ClearAllChannels()
@@ -130,7 +129,7 @@ namespace DraraRia.Model
         }
 
         /// <summary>
-        /// Returns the last channel when no number matches, and null only when the list is empty.
+        /// Returns null when no number matches.
         /// </summary>
         public SensorChannel GetChannel(int channelNumber)
         {
@@ -138,10 +137,9 @@ namespace DraraRia.Model
 
             for (int i = 0; i < _channels.Count; i++)
             {
-                myChannel = _channels[i];
-
-                if (myChannel.ChannelNumber == channelNumber)
+                if (_channels[i].ChannelNumber == channelNumber)
                 {
+                    myChannel = _channels[i];
                     break;
                 }
             }

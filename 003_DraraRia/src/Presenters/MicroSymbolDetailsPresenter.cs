@@ -166,11 +166,9 @@ namespace DraraRia.Presenters
             short? variableValue = 0;
             int? variableValue32 = 0;
 
-            string hexAddressString = address.ToString("X");
-            // Finds the symbol by a case-insensitive substring match on its address text. For
-            // example, address 0x1A gives "1A", which also matches "0x11A0", so Single can throw
-            // when more than one address contains these digits.
-            currentMicroSymbol = _firmwareService.MicrocontrollerSymbols.Single(s => s.Address.ToUpper().Contains(hexAddressString));
+            // Finds the symbol whose address text, read as UpdateSymbolDetails reads it, is this
+            // address.
+            currentMicroSymbol = _firmwareService.MicrocontrollerSymbols.Single(s => getAddressAsInt(s) == address);
  
             if (_channel != null)
             {
@@ -199,31 +197,40 @@ namespace DraraRia.Presenters
                     else
                     {
                         MessageBox.Show("Writes to protected memory are disabled");
-                        // The old value is shown again, but execution carries on to the write
-                        // below.
-                        _microSymbolDetailsView.Value = (currentMicroSymbol.iSize == 4) ? variableValue32.Value : variableValue.Value; ; 
+                        // The old value is shown again, where it could be read, and nothing is
+                        // written.
+                        int? oldValue = (currentMicroSymbol.iSize == 4) ? variableValue32 : variableValue;
+                        if (oldValue != null)
+                            _microSymbolDetailsView.Value = oldValue.Value;
+                        return;
                     }
 
                 }
 
                 // Symbols of size 4 are written as 32 bits and every other size as 16 bits.
-                // Convert.ToInt16 throws OverflowException for values outside -32768..32767.
-                switch (currentMicroSymbol.iSize)
+                // Convert.ToInt16 throws OverflowException for values outside -32768..32767; the
+                // protection is restored all the same.
+                try
                 {
-                    case 2:
-                        _channel.MemValue16(address, Convert.ToInt16(value));
-                        break;
-                    case 4:
-                        _channel.MemValue32(address, value);
-                        break;
-                    default:
-                        _channel.MemValue16(address, Convert.ToInt16(value));
-                        break;
+                    switch (currentMicroSymbol.iSize)
+                    {
+                        case 2:
+                            _channel.MemValue16(address, Convert.ToInt16(value));
+                            break;
+                        case 4:
+                            _channel.MemValue32(address, value);
+                            break;
+                        default:
+                            _channel.MemValue16(address, Convert.ToInt16(value));
+                            break;
+                    }
                 }
-
-                if ((address >= 0x1800) && (address < 0x2000))
+                finally
                 {
-                    _channel.MemInfoMemProtect(true);
+                    if ((address >= 0x1800) && (address < 0x2000))
+                    {
+                        _channel.MemInfoMemProtect(true);
+                    }
                 }
 
 

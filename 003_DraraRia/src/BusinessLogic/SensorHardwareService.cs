@@ -130,19 +130,8 @@ namespace DraraRia.BusinessLogic
 					{
 						// just one sensor connected            
 						_selectedDevice = sensorHardware.Sensors.FirstOrDefault();
-						eSensorCategory sensorCategory = SensorHardware.SensorCategory(_selectedDevice);
-						if (sensorCategory == eSensorCategory.Zfm2)
-						{
-							Zfm2 = new Zfm2Sensor(_selectedDevice);
-						}
-						if (sensorCategory == eSensorCategory.Tfm)
-						{
-							Tfm = new TfmSensor(999, _selectedDevice.PortNumber, _selectedDevice.Description);
-						}
-						if (sensorCategory == eSensorCategory.Zfm)
-						{
-							Zfm = new ZfmSensor(null, _selectedDevice.PortString, _selectedDevice.FtdiSerialNumber, _selectedDevice.Description);
-						}
+						// SetSelectedDevice builds the Zfm2, Tfm or Zfm object for its category.
+						SetSelectedDevice(_selectedDevice.PortString);
 					} 
                 }
 				// Subscribers receive the same SensorHardware instance this method returns.

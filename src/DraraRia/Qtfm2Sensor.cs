@@ -66,7 +66,7 @@ namespace DraraRia
         public bool _SerialPortStartBootstrapLoader(string str, string comPortString)
         {
             SerialPort comPort;
-            bool bSucess = false;
+            bool bSuccess = false;
             comPort = new SerialPort();
             try
             {
@@ -81,19 +81,19 @@ namespace DraraRia
                 comPort.Write(str);
                 System.Threading.Thread.Sleep(200);
                 System.Threading.Thread.Sleep(20);
-                bSucess = true;
+                bSuccess = true;
             }
             catch (Exception e)
             {
-                bSucess = false;
+                bSuccess = false;
                 log.Error( e.ToString() );
-                return bSucess;
+                return bSuccess;
             }
             finally
             {
                 comPort.Close();
             }
-            return bSucess;
+            return bSuccess;
         }
         // Constructors ------------------
 

@@ -13,15 +13,15 @@ namespace DraraRia
     public static class ProcessAdapter
     {
         /// <summary>
-        /// PID is the program to run. Output is read asynchronously on both streams so a full pipe
-        /// cannot block the child before it exits.
+        /// fileName is the program to run. Output is read asynchronously on both streams so a full
+        /// pipe cannot block the child before it exits.
         /// </summary>
-        public static bool Execute(ref string output, string PID, string Args)
+        public static bool Execute(ref string output, string fileName, string Args)
         {
             var stdout = new System.Text.StringBuilder();
             var stderr = new System.Text.StringBuilder();
             var process = new System.Diagnostics.Process();
-            var processStartInfo = new System.Diagnostics.ProcessStartInfo(PID);
+            var processStartInfo = new System.Diagnostics.ProcessStartInfo(fileName);
             processStartInfo.Arguments = Args;
             processStartInfo.UseShellExecute = false;
             processStartInfo.CreateNoWindow = true;

@@ -487,11 +487,11 @@ namespace DraraRia
 		/// <summary>
 		/// Sets the data rate to the desired value.
 		/// </summary>
-		/// <param name="defaultNpc"></param>
-		public void DataRate(int defaultNpc)
+		/// <param name="rate"></param>
+		public void DataRate(int rate)
 		{
 			var command = "drt";
-			sendCommandSetIntValue(command, defaultNpc, /*channel*/ null);
+			sendCommandSetIntValue(command, rate, /*channel*/ null);
 		}
 
 		public int StartupState()

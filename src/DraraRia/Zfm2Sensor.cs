@@ -34,7 +34,7 @@ namespace DraraRia
             log.Info(Helpers.GetTraceMessage());
             SensorHardware hi = new SensorHardware();
             _availableZfm2Sensors = new List<HardwareDevice>();
-            Scan_ForZfm2Sensors();
+            ScanForZfm2Sensors();
             List<int> channels = new List<int>();
             _currentChannelNumber = null;
             if (_availableZfm2Sensors.Count == 0)
@@ -422,7 +422,7 @@ namespace DraraRia
         /// <summary>
         /// Scans for Zfm 2 sensors.
         /// </summary>
-        void Scan_ForZfm2Sensors()
+        void ScanForZfm2Sensors()
         {
             log.Info(Helpers.GetTraceMessage());
             // This function identifies what com ports currently belong to a ZFM2 device

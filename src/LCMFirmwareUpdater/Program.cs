@@ -124,7 +124,7 @@ namespace LCMFirmwareUpdater
             bool scanForSensors = false;
             bool downloadFirmware = true;
             string comPortString = "";
-            string version = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
+            string launchCode = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
             string strUpdateFromVerNumber = updateFromVersionNumber.ToString();
             string firmwarePackageVerNumber = firmwarePackageVersionNumber.ToString();
             string filenameNew = "LCM_Master_Firmware_V3_28.cpp.bin";
@@ -196,12 +196,12 @@ namespace LCMFirmwareUpdater
                         if (argArray.Count() - argStartIndex == 2 && !Enum.IsDefined(typeof(FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode), argArray[argStartIndex]))
                         {
                             //Assume that arg0 is updateString and not given, which is OK
-                            version = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
+                            launchCode = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
                             argStartIndex -= 1;
                         }
                         else
                         {
-                            version = argArray[argStartIndex];
+                            launchCode = argArray[argStartIndex];
                         }
 
                         // The port is validated twice. The number must be 1..255, and the opened
@@ -264,7 +264,7 @@ namespace LCMFirmwareUpdater
 
                         // Enum.Parse is case-sensitive and throws on an unknown launch mode. The
                         // exception reaches the outer catch, is logged and is rethrown.
-                        updaterLaunchCode = (FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode)Enum.Parse(typeof(FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode), version);
+                        updaterLaunchCode = (FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode)Enum.Parse(typeof(FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode), launchCode);
                         log.Info("Launch code is " + updaterLaunchCode.ToString());
                     }
                 }

@@ -6,11 +6,11 @@ namespace DraraRia.Common
     /// <summary>
     /// Lock object for one file, carrying a count of how many holders are using it.
     /// </summary>
-    internal class lobj
+    internal class FileLock
     {
         public int count = 0;
 
-        public lobj()
+        public FileLock()
         {
         }
     }
@@ -23,11 +23,11 @@ namespace DraraRia.Common
     /// </summary>
     public class LockManager
     { 
-        static ConcurrentDictionary<string, lobj> _locks = new ConcurrentDictionary<string, lobj>();
+        static ConcurrentDictionary<string, FileLock> _locks = new ConcurrentDictionary<string, FileLock>();
 
-        static lobj GetLock(string filename)
+        static FileLock GetLock(string filename)
         {
-            lobj myLock = null;
+            FileLock myLock = null;
 
             // The lookup, the add and the count change are one step under _locks, as is Unlock,
             // so every caller gets the entry in the dictionary and it is removed only when unused.
@@ -39,7 +39,7 @@ namespace DraraRia.Common
                     return myLock;
                 }
 
-                myLock = new lobj();
+                myLock = new FileLock();
 
                 _locks.TryAdd(filename.ToLower(), myLock);
 
@@ -65,7 +65,7 @@ namespace DraraRia.Common
 
         static void Unlock(string filename)
         {
-            lobj myLock = null;
+            FileLock myLock = null;
 
             lock (_locks)
             {

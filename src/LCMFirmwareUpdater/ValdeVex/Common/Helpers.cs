@@ -70,20 +70,18 @@ namespace ValdeVex.Common
                 return;
             }
 
-            const byte num1 = 28;
-            const byte num2 = 17;
+            const byte rotValueUpper = 28;
+            const byte rotValueLower = 17;
             byte[] bytes = Encoding.UTF8.GetBytes(value);
             for (int index = 0; index < bytes.Length; ++index)
             {
                 if (bytes[index] >= 35 && bytes[index] <= 90)
                 {
-                    byte num7 = bytes[index];
-                    bytes[index] = (byte)(35 + (num7 - 35 + num1) % 56);
+                    bytes[index] = (byte)(35 + (bytes[index] - 35 + rotValueUpper) % 56);
                 }
                 else if (bytes[index] >= 93 && bytes[index] <= 126)
                 {
-                    byte num8 = bytes[index];
-                    bytes[index] = (byte)(93 + (num8 - 93 + num2) % 34);
+                    bytes[index] = (byte)(93 + (bytes[index] - 93 + rotValueLower) % 34);
                 }
             }
             outString = Encoding.UTF8.GetString(bytes);

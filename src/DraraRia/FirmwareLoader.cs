@@ -335,7 +335,6 @@ namespace DraraRia
                 TimeSpan sampleElapsed = new TimeSpan(DateTime.Now.Ticks) - new TimeSpan((sampleStart).Ticks);
                 elapsedMS = sampleElapsed.TotalMilliseconds;
 
-                string stdOut = String.Empty;
                 if (bslScripter.HasExited)
                 {
                     int exitCode = bslScripter.ExitCode;
@@ -570,7 +569,6 @@ namespace DraraRia
                 TimeSpan sampleElapsed = new TimeSpan(DateTime.Now.Ticks) - new TimeSpan((sampleStart).Ticks);
                 elapsedMS = sampleElapsed.TotalMilliseconds;
 
-                string stdOut = String.Empty;
                 if (bslScripter.HasExited)
                 {
 
@@ -634,7 +632,6 @@ namespace DraraRia
             log.Info("Firmware load started.");
             Process loaderProcess = Process.Start(Info);
             
-            string stdOut = String.Empty;
             var output = loaderProcess.StandardOutput.ReadToEndAsync();
             if (!loaderProcess.WaitForExit(30000))
             {

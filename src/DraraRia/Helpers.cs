@@ -96,13 +96,11 @@ namespace DraraRia
             {
                 if (data[i] >= 35 && data[i] <= 90)
                 {
-                    Byte temp = data[i];
-                    data[i] = (Byte)(35 + (temp - 35 + rotValueUpper) % 56);
+                    data[i] = (Byte)(35 + (data[i] - 35 + rotValueUpper) % 56);
                 }
                 else if (data[i] >= 93 && data[i] <= 126)
                 {
-                    Byte temp = data[i];
-                    data[i] = (Byte)(93 + (temp - 93 + rotValueLower) % 34);
+                    data[i] = (Byte)(93 + (data[i] - 93 + rotValueLower) % 34);
                 }
             }
 
@@ -158,10 +156,7 @@ namespace DraraRia
         public static bool VerifyPath(string folder, string filename, ref string fullPath)
         {
             bool retVal = false;
-            string[] strings = new string[2];
-            strings[0] = folder;
-            strings[1] = filename;
-            fullPath = Path.GetFullPath(Path.Combine(strings));
+            fullPath = Path.GetFullPath(Path.Combine(folder, filename));
 
             if (File.Exists(fullPath))
             {

@@ -90,7 +90,7 @@ namespace DraraRia
 				}
 
 				log.Info("Instantiating Msp430Firmware using folder " + _folder);
-				FirmwareFolder = _folder;;
+				FirmwareFolder = _folder;
 			    // For "app.txt" this looks for "app_linkinfo.xml" in the same folder. Without it
 			    // there is no start address, so construction fails.
 			    LinkInfoXmlPath = Path.GetFullPath(Path.Combine(_folder, (Path.GetFileNameWithoutExtension(_firmwarePath) + "_linkinfo.xml")));
@@ -112,10 +112,9 @@ namespace DraraRia
 			    {
 				   if (LinkInfoXmlFound)
 				   {
-					   var x = File.GetLastWriteTime(LinkInfoXmlPath);
 					   // The table counts as current only if it was written after the linker XML.
 					   // An older table is deleted so that it is not read against a newer build.
-					   if (File.GetLastWriteTime(SymbolTableOfd430Path) > x)
+					   if (File.GetLastWriteTime(SymbolTableOfd430Path) > File.GetLastWriteTime(LinkInfoXmlPath))
 					   {
 						   SymbolTableOfd430Found = true;
 					   }

@@ -51,7 +51,7 @@ public static class TM4C123PacketHandler
             //
             // Add the bytes.
             //
-            bytCheckSum = (byte)((int)bytCheckSum + (int)pucData[lLineCounter]);
+            bytCheckSum = (byte)(bytCheckSum + pucData[lLineCounter]);
         }
 
         //
@@ -68,7 +68,7 @@ public static class TM4C123PacketHandler
     {
         byte[] Data = new byte[1];
 
-        Data[0] = (byte)COMMAND_ACK;
+        Data[0] = COMMAND_ACK;
         return (UartMembers.UARTSendData(ref Data, 1));
     }
 
@@ -80,7 +80,7 @@ public static class TM4C123PacketHandler
     {
         byte[] Data = new byte[1];
 
-        Data[0] = (byte)COMMAND_NAK;
+        Data[0] = COMMAND_NAK;
         return (UartMembers.UARTSendData(ref Data, 1));
     }
     /// <summary>
@@ -167,12 +167,12 @@ public static class TM4C123PacketHandler
         ucSize += 2;
 
         // Send the Length
-        Buffer[0] = (byte)((byte)(ucSize) & (byte)0x00FF);
+        Buffer[0] = (byte)ucSize;
         if (!UartMembers.UARTSendData(ref Buffer, 1))
             return false;
         
         // Send the Checksum
-        Buffer[0] = (byte)(ucChksum);
+        Buffer[0] = ucChksum;
         if (!UartMembers.UARTSendData(ref Buffer, 1))
             return false;
 
@@ -193,7 +193,7 @@ public static class TM4C123PacketHandler
             if (!UartMembers.UARTReceiveData(ref Buffer, 1, 500, ref msWaited))
                 return false;
 
-            ucResult = (byte)Buffer[0];
+            ucResult = Buffer[0];
             
         }
         while (ucResult == 0);

@@ -26,7 +26,7 @@ public static class UartMembers
             _serialPort.PortName = comPortString;
             // The ulBaudRate argument is ignored; the board is always driven at 115200 8N1 with no
             // handshaking.
-            _serialPort.BaudRate = (int)115200;
+            _serialPort.BaudRate = 115200;
             _serialPort.DataBits = 8;
             _serialPort.StopBits = StopBits.One;
             _serialPort.Parity = Parity.None;

@@ -527,7 +527,7 @@ namespace DraraRia
 		public bool Lock(string pwd = null, int? channel = null)
 		{
 			// A null password is sent as an empty string.
-			return sendCommandSetStringValue("lck", (pwd ?? string.Empty).ToString(), channel);
+			return sendCommandSetStringValue("lck", pwd ?? string.Empty, channel);
 		}
 
 		///<summary>
@@ -539,7 +539,7 @@ namespace DraraRia
 		{
 			var result = sendCommandForIntResult("lck", channel);
 			// As in DataRate, a missing answer reads as 0. Any nonzero answer counts as locked.
-			return ( (result ?? 0) != 0 ? true : false);
+			return (result ?? 0) != 0;
 		}
 	}
 

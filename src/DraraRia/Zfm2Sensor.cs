@@ -35,14 +35,12 @@ namespace DraraRia
             SensorHardware hi = new SensorHardware();
             _availableZfm2Sensors = new List<HardwareDevice>();
             ScanForZfm2Sensors();
-            List<int> channels = new List<int>();
             _currentChannelNumber = null;
             if (_availableZfm2Sensors.Count == 0)
             {
                 IsPresent = false;
                 IsConnected = false;
-                var msg = "No sensor attached or error finding sensor hardware";
-                log.Info(msg);
+                log.Info("No sensor attached or error finding sensor hardware");
                 return;
             }
 
@@ -58,7 +56,6 @@ namespace DraraRia
             log.Info("Zfm2Sensor constructor with known SensorHardware input parameter");
             _availableZfm2Sensors = new List<HardwareDevice>();
             _availableZfm2Sensors.Add(hd);
-            List<int> channels = new List<int>();
             _currentChannelNumber = null;
             if (_availableZfm2Sensors.Count == 0)
             {

@@ -60,7 +60,6 @@ namespace LCMFirmwareUpdater
 
         private static int Main(string[] args)
         {
-            IntPtr WINDOW = Process.GetCurrentProcess().MainWindowHandle;
             ShowWindow(GetConsoleWindow(), 5); //Show Debug/Command Line window
 
             FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode ret = FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR;
@@ -125,11 +124,8 @@ namespace LCMFirmwareUpdater
             bool downloadFirmware = true;
             string comPortString = "";
             string launchCode = FirmwareUpdater.FirmwareUpdater.UpdaterLaunchCode.UPDATE_ALWAYS.ToString();
-            string strUpdateFromVerNumber = updateFromVersionNumber.ToString();
-            string firmwarePackageVerNumber = firmwarePackageVersionNumber.ToString();
             string filenameNew = "LCM_Master_Firmware_V3_28.cpp.bin";
             string devicePath = "";
-            string logText;
             string[] argArray = null;
 
             // This file is deleted at startup and written once in CLEANUP. A caller reading it
@@ -475,8 +471,8 @@ namespace LCMFirmwareUpdater
                             if (!File.Exists(firmwarePath))
                             {
                                 ret = FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR_INPUT_ARGUMENTS;
-                                log.Info(firmwarePath.ToString() + " was not found.");
-                                System.Console.WriteLine(firmwarePath.ToString() + " was not found.");
+                                log.Info(firmwarePath + " was not found.");
+                                System.Console.WriteLine(firmwarePath + " was not found.");
                                 System.Console.WriteLine("Load terminated unsuccessfully.");
                                 ChangeState(UpdaterState.CLEANUP);
                             }
@@ -594,8 +590,7 @@ namespace LCMFirmwareUpdater
                         }
                         case UpdaterState.CLEANUP:
 
-                            logText = ret.ToString() + " written to " + returnCodePath;
-                            log.Info(logText);
+                            log.Info(ret.ToString() + " written to " + returnCodePath);
 
                             // CLEANUP is the single place the return code file is written.
                             // ToString writes the enum name, not its number.
@@ -693,7 +688,7 @@ namespace LCMFirmwareUpdater
             log.Error(e.ExceptionObject as Exception, "Exception occurred in application: {0}", new object[] { ((Exception)e.ExceptionObject).Message });
             log.Error(((Exception)e.ExceptionObject).StackTrace);
             string message = $"Sorry, something went wrong (unhandled exception).\r\n{((Exception)e.ExceptionObject).Message}\r\nPlease contact support.  Application will close.";
-            log.Error("ERROR {0}: {1} " + Environment.NewLine + "Application has terminated in ", (object)DateTimeOffset.Now, e.ExceptionObject);
+            log.Error("ERROR {0}: {1} " + Environment.NewLine + "Application has terminated in ", DateTimeOffset.Now, e.ExceptionObject);
             MessageBox.Show(message, "Unexpected Error");
 
             Environment.Exit((int)FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR_UNHANDLED_EXCEPTION);
@@ -705,7 +700,7 @@ namespace LCMFirmwareUpdater
             log.Error(e.Exception.StackTrace);
             string message = $"Sorry, something went wrong (onthread exception).\r\n{e.Exception.Message}\r\nPlease contact support.  Application will close.";
             System.Console.WriteLine("ERROR {0}: {1}", DateTimeOffset.Now, e.Exception);
-            log.Error("ERROR {0}: {1}", (object)DateTimeOffset.Now, (object)e.Exception);
+            log.Error("ERROR {0}: {1}", DateTimeOffset.Now, e.Exception);
             MessageBox.Show(message, "Unexpected Error");
 
             Environment.Exit((int)FirmwareUpdater.FirmwareUpdater.UpdaterReturnCode.ERR_UNHANDLED_EXCEPTION);

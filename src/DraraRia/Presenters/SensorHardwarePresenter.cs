@@ -74,8 +74,7 @@ namespace DraraRia.Presenters
             {
                 // The log says the first sensor is selected, but selection itself happens in the
                 // view.
-                string newstring = "Found " + sh.Sensors.Count.ToString() + " ValdeVex sensors, selecting the FIRST";
-                log.Info(newstring);
+                log.Info("Found " + sh.Sensors.Count.ToString() + " ValdeVex sensors, selecting the FIRST");
 
                 // Configure UI for new sensor hardware scan.
                 sensorHardwareView.SetSensors(sh);

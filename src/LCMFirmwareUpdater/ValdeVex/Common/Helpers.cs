@@ -43,11 +43,9 @@ namespace ValdeVex.Common
         public static bool VerifyPath(string folder, string filename, ref string fullPath)
         {
             bool retVal = false;
-            string[] parts = new[] { folder, filename };
-
             // GetFullPath resolves a relative folder against the current directory. It throws on
             // invalid path characters and on a null combine part.
-            fullPath = Path.GetFullPath(Path.Combine(parts));
+            fullPath = Path.GetFullPath(Path.Combine(folder, filename));
             if (File.Exists(fullPath))
             {
                 retVal = true;
@@ -64,7 +62,7 @@ namespace ValdeVex.Common
         /// </summary>
         public static void Rot2817(string value, out string outString)
         {
-            if (value == null || string.IsNullOrEmpty(value))
+            if (string.IsNullOrEmpty(value))
             {
                 outString = value;
                 return;
